@@ -14,7 +14,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using WebPortal.Types;
-using static xLab.Types.DtoMessages;
+using Api = WebPortal.Services.ApiHelperExtensions;
 
 namespace WebPortal.Services
 {

@@ -44,7 +44,7 @@ namespace WebPortal.Services
                 bt = sysBillingTypes.Find(b => b.code == xLabPatient.visit.bt_code);
                 if (bt == null)
                 {
-                    bt = new BillingType() { code = xLabPatient.visit.bt_code, desc = xLabPatient.visit.bt_desc };
+                    bt = new BillingType() { code = xLabPatient.visit.bt_code, desc = xLabPatient.visit.bt_description };
                     // The new billing type is not added to sysBillingTypes, so a later patient
                     // with the same code inserts it again. Its idx is read below after the insert.
                     await InsertBillingType(clientId, bt);
@@ -101,7 +101,7 @@ namespace WebPortal.Services
                     }
                     catch (WP2ObjectExistsException ex)
                     {
-                        resp.Data.Values.Add(new SaveUpdateError() { ErrorCode = 3, FieldName = "", ErrorText = ex.Message });
+                        resp.Values.Add(new SaveUpdateError() { ErrorCode = 3, FieldName = "", ErrorText = ex.Message });
                         return new ApiResponse<InsertOrUpdateResp>(resp);
                     }
                 }
@@ -121,13 +121,11 @@ namespace WebPortal.Services
                     }
                     catch (WP2ObjectExistsException ex)
                     {
-                        resp.Data.Values.Add(new SaveUpdateError() { ErrorCode = 3, FieldName = "", ErrorText = ex.Message });
+                        resp.Values.Add(new SaveUpdateError() { ErrorCode = 3, FieldName = "", ErrorText = ex.Message });
                         return new ApiResponse<InsertOrUpdateResp>(resp);
                     }
                 }
-                // The secondary insurer's id is also written to pinsid, so it replaces the primary
-                // one set above.
-                visit.VisitInsurance.pinsid = pins.Idx;
+                visit.VisitInsurance.sinsid = pins.Idx;
             }
 
             // The status is promoted only after both insurers resolve, so a rejected update leaves
@@ -206,10 +204,10 @@ namespace WebPortal.Services
                     var ret = await TryAddPhysician(sysPhysicians, xlabPhy, xLabPatient, clientId);
                     if (ret == null)
                     {
-                        resp.Data.Values.Add(new SaveUpdateError() { ErrorCode = 6, FieldName = "", ErrorText = "Failed to add Ordering Physician " + xlabPhy.doc_code });
+                        resp.Values.Add(new SaveUpdateError() { ErrorCode = 6, FieldName = "", ErrorText = "Failed to add Ordering Physician " + xlabPhy.doc_code });
                         return new ApiResponse<InsertOrUpdateResp>(resp);
                     }
-                    await GetOrAddPhysicianAsUser(sysUsers, phy?.code ?? xlabPhy.doc_code, xLabPatient.pt_primaryphysician, clientId);
+                    await GetOrAddPhysicianAsUser(sysUsers, phy?.code ?? xlabPhy.doc_code, xLabPatient.visit.sample.s_orderphysician, clientId);
                     visit.Samples[0].Ordering_provider = ret;
                 }
             }
@@ -220,7 +218,7 @@ namespace WebPortal.Services
                 var xlabUser = (await xLab_UserAsync((int)xLabPatient.visit.sample.s_byordered)).FirstOrDefault();
                 if(xlabUser == null)
                 {
-                    resp.Data.Values.Add(new SaveUpdateError() { ErrorCode = 6, FieldName = "", ErrorText = "Error reading xLab user ID: " + xLabPatient.visit.sample.s_byordered });
+                    resp.Values.Add(new SaveUpdateError() { ErrorCode = 6, FieldName = "", ErrorText = "Error reading xLab user ID: " + xLabPatient.visit.sample.s_byordered });
                     return new ApiResponse<InsertOrUpdateResp>(resp);
                 }
 
@@ -228,7 +226,7 @@ namespace WebPortal.Services
 
                 if (ret < 1)
                 {
-                    resp.Data.Values.Add(new SaveUpdateError() { ErrorCode = 6, FieldName = "", ErrorText = "Failed to add Ordered By " + xlabUser.ucode });
+                    resp.Values.Add(new SaveUpdateError() { ErrorCode = 6, FieldName = "", ErrorText = "Failed to add Ordered By " + xlabUser.ucode });
                     return new ApiResponse<InsertOrUpdateResp>(resp);
                 }
                 visit.Samples[0].Orderedby = ret;
@@ -239,19 +237,17 @@ namespace WebPortal.Services
                 var xlabUser = (await xLab_UserAsync((int)xLabPatient.visit.sample.s_bycollected)).FirstOrDefault();
                 if (xlabUser == null)
                 {
-                    resp.Data.Values.Add(new SaveUpdateError() { ErrorCode = 6, FieldName = "", ErrorText = "Error reading xLab user ID: " + xLabPatient.visit.sample.collectedBy });
+                    resp.Values.Add(new SaveUpdateError() { ErrorCode = 6, FieldName = "", ErrorText = "Error reading xLab user ID: " + xLabPatient.visit.sample.s_bycollected });
                     return new ApiResponse<InsertOrUpdateResp>(resp);
                 }
                 var ret = await GetOrAddUser(sysUsers, xLabPatient.visit.sample.collectedBy, (int)xLabPatient.visit.sample.s_bycollected, clientId);
 
                 if (ret < 1)
                 {
-                    resp.Data.Values.Add(new SaveUpdateError() { ErrorCode = 6, FieldName = "", ErrorText = "Failed to add Ordered By " + xlabUser.ucode, });
+                    resp.Values.Add(new SaveUpdateError() { ErrorCode = 6, FieldName = "", ErrorText = "Failed to add Collected By " + xlabUser.ucode, });
                     return new ApiResponse<InsertOrUpdateResp>(resp);
                 }
-                // The collector is stored in Orderedby, which replaces any value set by the
-                // ordered-by step above.
-                visit.Samples[0].Orderedby = ret;
+                visit.Samples[0].Collectedby = ret;
             }
 
 

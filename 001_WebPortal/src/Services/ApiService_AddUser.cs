@@ -11,8 +11,6 @@ using System.Collections.Generic;
 using Newtonsoft.Json;
 using xLab.Types;
 using Microsoft.Extensions.Logging;
-using WebPortal.Types.Interface;
-using xLab.Types.Interface;
 
 using WebPortal.Service.Extensions;
 using Api = WebPortal.Services.ApiHelperExtensions;
@@ -120,9 +118,9 @@ SELECT * FROM visit WHERE patientid = @patientId
 ");
             if (model_.Sorted?.Length > 0) {
                 var sorted = model_.Sorted[0];
-                // Only names that ModelToDbCol maps to a column are sorted on, so client text
+                // Only names that VisitSortColumn maps to a column are sorted on, so client text
                 // never reaches the ORDER BY directly; an unknown name leaves the result unsorted.
-                var columnName = ModelToDbCol(sorted.Name);
+                var columnName = VisitSortColumn(sorted.Name);
                 if (columnName != null) {
                     // Any direction other than "descending" falls back to ascending.
                     var direction = sorted.Direction switch {
