@@ -2,9 +2,8 @@ using System;
 using xEngine.Framework;
 using xLab.Common;
 using xLab.Enums;
-using xLab.Services.travelogHL7;
-using xLab.Services.travelogHL7.Interfaces;
 using xLab.Types;
+using LORVOLIX.Extensions;
 
 namespace MappingWpXlab
 {
@@ -58,8 +57,8 @@ namespace MappingWpXlab
             target_.v_dtadmit = model_.Admitdatetime;
             // The portal billing code is translated by the caller's lookup, not copied directly.
             target_.v_billtype = billingTypeMapper_(model_.BillingCode);
-            target_.v_height = model_.Height.OtoDecimal();
-            target_.v_weight = model_.Weight.OtoDecimal();
+            target_.v_height = model_.Height.StringToDecimal();
+            target_.v_weight = model_.Weight.StringToDecimal();
             target_.v_room = model_.Room;
             target_.v_ward = model_.Ward;
         }
@@ -198,13 +197,10 @@ namespace MappingWpXlab
 
         public static void FromXLabType(this WebPortal.Types.Order model_, OrderDto target_)
         {
-            model_ = new WebPortal.Types.Order
-            {
-                collected_timestamp = target_.o_dtcollected,
-                collector_identifier = target_.o_collectedby,
-                requested_timestamp = target_.o_dtordered,
-                requestor_identifier = target_.o_orderedby
-            };
+            model_.collected_timestamp = target_.o_dtcollected;
+            model_.collector_identifier = target_.o_collectedby;
+            model_.requested_timestamp = target_.o_dtordered;
+            model_.requestor_identifier = target_.o_orderedby;
 
         }
     }

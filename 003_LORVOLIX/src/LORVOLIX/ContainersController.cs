@@ -190,7 +190,7 @@ namespace LORVOLIX
                             thisOrder.o_dtcollected = sampleContainer.cont_dtcollected;
                             thisOrder.o_collected = true;
                             thisOrder.o_collectedby = sampleContainer.cont_bycollected;
-                            thisOrder.Conainer = sampleContainer;
+                            thisOrder.container = sampleContainer;
                             thisOrder.o_status = "C";
                             thisOrder.Status = eStatus.Modified;
                             // Collected status cascades from the order to each cup test, its cup,

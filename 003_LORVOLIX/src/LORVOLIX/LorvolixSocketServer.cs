@@ -220,13 +220,13 @@ namespace LORVOLIX
 
             m_log = m_log = new Logger(this as IProvideLoggerContext);
             // Defaults apply when a setting is missing: port 10020, no connection limit (-1) and
-            // TLS on. Note that "loglevel" here is filled from the "log_level" key.
+            // TLS on.
             xParamDictionary listenerParams = new xParamDictionary()
             {
                 {"port_number", this.m_params.ParamString("port_number", "10020")},
                 {"connection_limit", this.m_params.ParamString("connection_limit", "-1")},
                 {"use_tls", this.m_params.ParamString("use_tls", "true")},
-                {"loglevel", this.m_params.ParamString("log_level", "Max")}
+                {"loglevel", this.m_params.ParamString("loglevel", "Max")}
             };
 
 

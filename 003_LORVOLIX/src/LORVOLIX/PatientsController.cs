@@ -9,6 +9,7 @@ using Serilog;
 using WebPortal.Types;
 using xLab.Common;
 using xLab.Types;
+using xLab.Enums;
 using xLab.Services;
 using Newtonsoft.Json.Linq;
 using System.Net.Http;

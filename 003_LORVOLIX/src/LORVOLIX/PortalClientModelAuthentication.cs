@@ -13,11 +13,7 @@ using WebPortal.Services;
 using Newtonsoft.Json.Linq;
 using xLab.Common;
 using xLab.Types;
-using Dto;
 using Dapper;
-using WebPortal.Cache;
-using xLab.Cache;
-using WebPortal.Types.Query;
 
 namespace LORVOLIX
 {

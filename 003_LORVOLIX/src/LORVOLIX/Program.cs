@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
 using Dapper;
 using WebPortal.Types;
-using WebPortal.Types.Native;
 using WebPortal.Types.Crypto;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Hosting;
@@ -59,7 +58,7 @@ namespace LORVOLIX
                 return;
             }
 
-            service = new LorvolixService( ProgramStartup.Run(args, windowsService:true) );
+            service = new LorvolixService( ProgramStartup.Run(args, isService: true) );
             ServiceBase.Run(service);
         }
     }
