@@ -1,0 +1,36 @@
+INSERT INTO portalclient VALUES ('1-CLA', 2);
+INSERT INTO facility VALUES (1, NULL), (2, 1);
+INSERT INTO location (loc_id, loc_code) VALUES (1, '1-CLA');
+INSERT INTO racestatic VALUES (1, 'W'), (2, 'B');
+INSERT INTO ethnicgroup VALUES (1, 'H'), (2, 'N');
+INSERT INTO relationship VALUES (1, 'SELF'), (2, 'SPOUSE');
+INSERT INTO billingtype VALUES (1, 'INS', 'Insurance'), (2, 'CASH', 'Self pay');
+INSERT INTO medication VALUES (1, 'Aspirin'), (2, 'Warfarin');
+INSERT INTO icd VALUES ('R51', 'Headache'), ('E11.9', 'Type 2 diabetes');
+INSERT INTO microsource VALUES (1, '2R'), (2, 'LA');
+INSERT INTO containerstatic VALUES (1, 'Lavender top', '', 0), (2, 'Gold top', '', 1);
+INSERT INTO containersite VALUES (2, '2R', 'Right arm', 0), (2, 'LA', 'Left arm', 1);
+INSERT INTO teststatic VALUES (1, 'CBC', 'Complete blood count', 'EDTA', 0, 1), (2, 'BMP', 'Basic metabolic panel', '', 0, 2),
+    (3, 'LIP', 'Lipid panel', 'Fasting', 0, 2), (4, 'QC', 'Quality check', '', 1, 2);
+INSERT INTO workstation (w_tsid, w_facility) VALUES (1, 2), (2, 1);
+INSERT INTO xoets VALUES (1, 'CBC', 1, 0, 1), (1, 'BMP', 0, 1, 2), (1, 'LIP', 0, 0, 3);
+INSERT INTO users (UID, ucode, ULname, UFname, ULogin, UPassword, facility) VALUES (1, 'TECH1', 'Tech', 'Tina', 'ttech', 'pw1', 2),
+    (2, 'LABU', 'User', 'Lab', 'labu', 'pw2', 1);
+INSERT INTO usertofacility VALUES (1, 2);
+INSERT INTO physicians (doc_id, doc_code, doc_upin, doc_lname, doc_fname, doc_password, doc_facility) VALUES (1, 'DOC9', 'U900', 'Quinn', 'Mike', '', 1);
+INSERT INTO insurance (ins_id, ins_name, ins_carriercode, ins_billtype) VALUES (1, 'Aloha Health', 'AH01', 1);
+INSERT INTO xdataserver VALUES ('LORVOLIX-API', 'lorvolix.example', 5443);
+
+-- MRN200: in xLab with visit V200 and sample ACC200 ordered LIP, which the portal no longer has.
+INSERT INTO patient (pt_id, pt_mrn, pt_lname, pt_fname, pt_dob) VALUES (200, 'MRN200', 'Roe', 'Rick', '1975-05-06');
+INSERT INTO visit (v_idx, v_id, v_ptid) VALUES (200, 'V200', 200);
+INSERT INTO samples (s_id, s_accno, s_vid, s_status) VALUES (200, 'ACC200', 'V200', 'O');
+INSERT INTO samplecontainer (cont_idx, cont_id, cont_sid, cont_csid) VALUES (200, 200, 200, 2);
+INSERT INTO orders (o_id, o_sid, o_testid, o_status, o_containerid) VALUES (200, 200, 3, 'O', 200);
+
+-- ACC300 has an order verified ("V") and one not; ACC301 has none verified.
+INSERT INTO samples (s_id, s_accno, s_status) VALUES (300, 'ACC300', 'O'), (301, 'ACC301', 'O');
+INSERT INTO orders (o_id, o_sid, o_testid, o_status) VALUES (300, 300, 1, 'V'), (301, 300, 2, 'O'), (302, 301, 1, 'O');
+INSERT INTO results (r_id, r_sid, r_status) VALUES (300, 300, 'V'), (301, 300, 'O'), (302, 301, 'O');
+INSERT INTO ooutlist (oo_oid) VALUES (300), (301), (302);
+INSERT INTO soutlist (so_sid) VALUES (300), (301);
