@@ -28,6 +28,7 @@ namespace Tests
         public string XlabCn { get; }
         public string PortalCn { get; }
         public string ClientCn { get; }
+        public string ClientPrefixCn { get; }
         public int SocketPort { get; } = FreePort();
         public HttpClient Http { get; }
 
@@ -37,7 +38,8 @@ namespace Tests
             string Cn(string db) => Regex.Replace((string)settings["ApiDb"]["xlab"]["cn"], "Database=[^;]*", "Database=" + db);
             XlabCn = Cn("lorvolix_test_xlab");
             PortalCn = Cn("lorvolix_test_portal");
-            ClientCn = Cn("lorvolix_test_wp2_" + Client);
+            ClientPrefixCn = Cn("lorvolix_test_wp2_");
+            ClientCn = ClientPrefixCn + Client;
             Recreate(XlabCn, "stubs/xLab/xlab.sql", "tests/seed/xlab.sql");
             Recreate(PortalCn, "001_WebPortal/src/sql/portal.sql", "tests/seed/portal.sql");
             Recreate(ClientCn, "001_WebPortal/src/sql/client.sql", "tests/seed/client.sql");
@@ -46,7 +48,7 @@ namespace Tests
             {
                 "--ApiDb:xlab:cn=" + XlabCn,
                 "--ApiDb:portal:cn=" + PortalCn,
-                "--ApiDb:client_prefix:cn=" + Cn("lorvolix_test_wp2_"),
+                "--ApiDb:client_prefix:cn=" + ClientPrefixCn,
                 "--LORVOLIX:port_number=" + SocketPort,
                 "--Kestrel:EndPoints:Http:Url=http://127.0.0.1:" + httpPort,
             }, isService: true);
@@ -88,6 +90,15 @@ namespace Tests
         }
 
         public MySqlConnection Xlab() => new MySqlConnection(XlabCn);
+
+        /// <summary>The library's service over the test databases, as the program builds it.</summary>
+        public xLab.Services.xLabService Api() => new xLab.Services.xLabService(new WebPortal.Services.ApiDatabase(
+            new System.Collections.Generic.Dictionary<string, WebPortal.Services.ApiDbConfiguration>
+            {
+                ["portal"] = new WebPortal.Services.ApiDbConfiguration { cn = PortalCn },
+                ["xlab"] = new WebPortal.Services.ApiDbConfiguration { cn = XlabCn },
+                ["client_prefix"] = new WebPortal.Services.ApiDbConfiguration { cn = ClientPrefixCn },
+            }), null);
         public MySqlConnection Portal() => new MySqlConnection(ClientCn);
 
         /// <summary>POSTs JSON, with a token unless told otherwise.</summary>

@@ -28,3 +28,11 @@ INSERT INTO patient (patient_id, Patient_mrn, Patient_dob, Patient_sex, Patient_
 INSERT INTO visit (Idx, Visitid, Patientid, Patient_mrn) VALUES (2, 'V200', 2, 'MRN200');
 INSERT INTO sample (sid, Sample_id, Dtordered, Ordering_provider, Patient_id, Visit_id) VALUES (2, 'ACC200', '2026-12-02 09:00', 1, 2, 2);
 INSERT INTO orders (order_id, sample_sid, test, status) VALUES (3, 2, 1, 'O');
+
+-- MRN500: in the portal with visit V500 and sample ACC500 holding BMP only.
+INSERT INTO patient (patient_id, Patient_mrn, Patient_dob, Patient_lname, Patient_fname) VALUES (5, 'MRN500', '1985-09-10', 'Lee', 'Ann');
+INSERT INTO visit (Idx, Visitid, Patientid, Patient_mrn) VALUES (5, 'V500', 5, 'MRN500'), (6, 'V501', 5, 'MRN500');
+INSERT INTO visitinsurance (idx, visit, plastname, pinsid) VALUES (5, 5, 'Lee', 1), (6, 6, 'Lee', 2);
+INSERT INTO sample (sid, Sample_id, Dtordered, Patient_id, Visit_id) VALUES (5, 'ACC500', '2026-12-04 07:30', 5, 5);
+INSERT INTO orders (order_id, sample_sid, test, status) VALUES (5, 5, 2, 'O');
+INSERT INTO param VALUES ('units_weight', 'kg', 'Kilograms'), ('units_weight', 'lb', 'Pounds'), ('units_height', 'cm', 'Centimetres');

@@ -48,3 +48,15 @@ INSERT INTO results (r_id, r_sid, r_status) VALUES (411, 410, 'O');
 INSERT INTO cups (cup_id, cup_sid, cup_contidx, cup_status) VALUES (411, 410, 411, 'O');
 INSERT INTO cuptests (ct_id, ct_cupid, ct_oid, ct_tsid, ct_status) VALUES (411, 411, 411, 2, 'O');
 INSERT INTO cupresults (cr_id, cr_cupid, cr_ctest, cr_rid, cr_rstatus) VALUES (411, 411, 2, 411, 'O');
+
+-- MRN500: the xLab side of a portal refresh.
+INSERT INTO physicians (doc_id, doc_code, doc_upin, doc_lname, doc_fname, doc_password) VALUES (2, 'DOC1', 'U100', 'House', 'Greg', 'secret');
+INSERT INTO patient (pt_id, pt_mrn, pt_lname, pt_fname, pt_dob, pt_race, pt_zip, pt_hphone, pt_cell, pt_primaryphysician)
+VALUES (500, 'MRN500', 'Lee', 'Ann', '1985-09-10', 2, 'HI 96720', '(808) 555-1234', '555-1234', 2);
+INSERT INTO visit (v_idx, v_id, v_ptid, v_billtype, v_height, v_room) VALUES (500, 'V500', 500, 2, 170.25, '7B');
+INSERT INTO visitins (vins_vid, vins_pinsurance, vins_prelationship, vins_plname) VALUES ('V500', 1, 2, 'Lee');
+INSERT INTO samples (s_id, s_accno, s_vid, s_status, s_dtordered, s_orderphysician, s_byordered, s_bycollected)
+VALUES (500, 'ACC500', 'V500', 'O', '2026-12-04 07:30', 1, 2, 1);
+INSERT INTO sampledrug (sd_sid, sd_mid, sd_hrs) VALUES (500, 2, 6);
+INSERT INTO orders (o_id, o_sid, o_testid, o_status) VALUES (500, 500, 1, 'O'), (501, 500, 3, 'O'), (502, 500, 4, 'O');
+INSERT INTO xordtoicd (x_oid, x_icd) VALUES (500, 'E11.9');
