@@ -83,6 +83,7 @@ namespace Tests
             Assert.Contains("^FDLavender top^FS", (string)body[0]);
             Assert.Contains("^FDCBC^FS", (string)body[0]);
             Assert.Contains("^FDBMP QC^FS", (string)body[1]);
+            Assert.Contains("Coll: 12/03/2026 10:15 By: 1^FS", (string)body[1]);
             Assert.All(body, l => Assert.Contains("MRN: MRN400", (string)l));
 
             var (missing, problem) = await program.Post("sample/labels/list", new { sample_rn = "NOPE", client_id = ProgramFixture.Client, default_date = "12/03/2026" });

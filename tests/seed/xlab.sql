@@ -36,7 +36,7 @@ INSERT INTO ooutlist (oo_oid) VALUES (300), (301), (302);
 INSERT INTO soutlist (so_sid) VALUES (300), (301);
 
 -- MRN400: visit V400 with samples ACC400 and ACC410, each with two containers and three orders,
--- QC (not reported) among them; ACC410's BMP sits in a cup with a result.
+-- QC (not reported) among them; each sample's second container has a cup, ACC410's with a result.
 INSERT INTO patient (pt_id, pt_mrn, pt_lname, pt_fname, pt_dob) VALUES (400, 'MRN400', 'Poe', 'Pat', '1990-07-08');
 INSERT INTO visit (v_idx, v_id, v_ptid) VALUES (400, 'V400', 400);
 INSERT INTO samples (s_id, s_accno, s_vid, s_status) VALUES (400, 'ACC400', 'V400', 'O'), (410, 'ACC410', 'V400', 'O');
@@ -45,7 +45,7 @@ INSERT INTO tocollect (tc_contidx) VALUES (400), (401), (410), (411);
 INSERT INTO orders (o_id, o_sid, o_testid, o_status, o_containerid) VALUES (400, 400, 1, 'O', 400), (401, 400, 2, 'O', 401),
     (402, 400, 4, 'O', 401), (410, 410, 1, 'O', 410), (411, 410, 2, 'O', 411), (412, 410, 4, 'O', 411);
 INSERT INTO results (r_id, r_sid, r_status) VALUES (411, 410, 'O');
-INSERT INTO cups (cup_id, cup_sid, cup_contidx, cup_status) VALUES (411, 410, 411, 'O');
+INSERT INTO cups (cup_id, cup_sid, cup_contidx, cup_status) VALUES (401, 400, 401, 'O'), (411, 410, 411, 'O');
 INSERT INTO cuptests (ct_id, ct_cupid, ct_oid, ct_tsid, ct_status) VALUES (411, 411, 411, 2, 'O');
 INSERT INTO cupresults (cr_id, cr_cupid, cr_ctest, cr_rid, cr_rstatus) VALUES (411, 411, 2, 411, 'O');
 
