@@ -107,18 +107,6 @@ namespace xEngine.Framework
         public byte[] BinaryBlob { get; set; }
     }
 
-    public class xwmWebPortalReport : xWireMessageBase
-    {
-        public int Sid { get; set; }
-        public string Accno { get; set; }
-        public string ClientId { get; set; }
-        public string Mrn { get; set; }
-        public string VisitId { get; set; }
-        public string Creds { get; set; }
-        public string Url { get; set; }
-        public byte[] BinaryBlob { get; set; }
-    }
-
     public class xwmWebPortalAddUpdate : xWireMessageBase
     {
         public int Sid { get; set; }
@@ -128,5 +116,11 @@ namespace xEngine.Framework
         public string VisitId { get; set; }
         public string Creds { get; set; }
         public string Url { get; set; }
+    }
+
+    /// <summary>An add/update that carries the report PDF.</summary>
+    public class xwmWebPortalReport : xwmWebPortalAddUpdate
+    {
+        public byte[] BinaryBlob { get; set; }
     }
 }

@@ -36,6 +36,18 @@ namespace xLab.Common
         /// DELETED deletes, UNCHANGED does nothing. Returns the status it had; a saved record is
         /// UNCHANGED afterwards.
         /// </summary>
+        /// <summary>Inserts a new record and adds it to the model's Persistent list, or updates it.</summary>
+        internal static void InsertOrUpdate<T>(IDbConnection db, T dto, bool isNew, List<T> persistent)
+        {
+            if (isNew)
+            {
+                db.InsertAsync(dto).GetAwaiter().GetResult();
+                persistent.Add(dto);
+            }
+            else
+                db.UpdateAsync(dto).GetAwaiter().GetResult();
+        }
+
         internal static eStatus Save(IDbConnection db, object dto)
         {
             var property = StatusOf(dto.GetType());

@@ -370,13 +370,7 @@ WHERE f.f_id = @facility", new { facility }).FirstOrDefault() ?? new FacilityDto
         public static int? InsertOrUpdate(UserDto dto)
         {
             using var db = Db.Open();
-            if (dto.UID == 0)
-            {
-                db.InsertAsync(dto).GetAwaiter().GetResult();
-                Persistent.Add(dto);
-            }
-            else
-                db.UpdateAsync(dto).GetAwaiter().GetResult();
+            Db.InsertOrUpdate(db, dto, dto.UID == 0, Persistent);
             foreach (var link in dto.userToFacility)
                 db.Execute("INSERT IGNORE INTO usertofacility (uf_uid, facility) VALUES (@UID, @facility)", new { dto.UID, link.facility });
             return dto.UID;
@@ -390,13 +384,7 @@ WHERE f.f_id = @facility", new { facility }).FirstOrDefault() ?? new FacilityDto
         public static void InsertOrUpdate(InsuranceCompanyDto dto)
         {
             using var db = Db.Open();
-            if (dto.ins_id == 0)
-            {
-                db.InsertAsync(dto).GetAwaiter().GetResult();
-                Persistent.Add(dto);
-            }
-            else
-                db.UpdateAsync(dto).GetAwaiter().GetResult();
+            Db.InsertOrUpdate(db, dto, dto.ins_id == 0, Persistent);
         }
     }
 
