@@ -124,11 +124,13 @@ namespace Tests
             Assert.Equal("170.25", (string)saved.Height);
             var insurance = db.QuerySingle("SELECT * FROM visitinsurance WHERE idx = 5");
             Assert.Equal(1, (int)insurance.pinsid);
+            Assert.Equal(db.ExecuteScalar<int>("SELECT Idx FROM insurance WHERE CarrierCode = 'HM05'"), (int)insurance.sinsid);
             Assert.Equal("SPOUSE", (string)insurance.prelationship);
             var sample = db.QuerySingle("SELECT * FROM sample WHERE sid = 5");
             Assert.Equal("DOC9", db.ExecuteScalar<string>("SELECT code FROM physician WHERE id = @Ordering_provider", new { sample.Ordering_provider }));
             Assert.Equal("LABU", db.ExecuteScalar<string>("SELECT user_code FROM `user` WHERE user_id = @Orderedby", new { sample.Orderedby }));
             Assert.Equal(1, (int)sample.Collectedby);
+            Assert.Equal(1, db.ExecuteScalar<int>("SELECT COUNT(*) FROM `user` WHERE user_code = 'DOC9'"));
             Assert.Equal(new[] { "BMP", "CBC", "LIP" }, db.Query<string>("SELECT t.ts_code FROM orders o JOIN systests t ON t.ts_id = o.test WHERE o.sample_sid = 5 ORDER BY t.ts_code"));
             Assert.Equal("E11.9", db.ExecuteScalar<string>("SELECT i.code FROM order_icd oi JOIN icd i ON i.idx = oi.icd_idx WHERE oi.sid = 5"));
             Assert.Equal("Warfarin", db.ExecuteScalar<string>("SELECT m.name FROM sample_meds sm JOIN medications m ON m.idx = sm.med_idx WHERE sm.sid = 5 AND sm.hrs = 6"));

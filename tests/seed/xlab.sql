@@ -18,7 +18,7 @@ INSERT INTO users (UID, ucode, ULname, UFname, ULogin, UPassword, facility) VALU
     (2, 'LABU', 'User', 'Lab', 'labu', 'pw2', 1);
 INSERT INTO usertofacility VALUES (1, 2);
 INSERT INTO physicians (doc_id, doc_code, doc_upin, doc_lname, doc_fname, doc_password, doc_facility) VALUES (1, 'DOC9', 'U900', 'Quinn', 'Mike', '', 1);
-INSERT INTO insurance (ins_id, ins_name, ins_carriercode, ins_billtype) VALUES (1, 'Aloha Health', 'AH01', 1);
+INSERT INTO insurance (ins_id, ins_name, ins_carriercode, ins_billtype) VALUES (1, 'Aloha Health', 'AH01', 1), (3, 'Hawaii Mutual', 'HM05', 1);
 INSERT INTO xdataserver VALUES ('LORVOLIX-API', 'lorvolix.example', 5443);
 
 -- MRN200: in xLab with visit V200 and sample ACC200 ordered LIP, which the portal no longer has.
@@ -54,7 +54,7 @@ INSERT INTO physicians (doc_id, doc_code, doc_upin, doc_lname, doc_fname, doc_pa
 INSERT INTO patient (pt_id, pt_mrn, pt_lname, pt_fname, pt_dob, pt_race, pt_zip, pt_hphone, pt_cell, pt_primaryphysician)
 VALUES (500, 'MRN500', 'Lee', 'Ann', '1985-09-10', 2, 'HI 96720', '(808) 555-1234', '555-1234', 2);
 INSERT INTO visit (v_idx, v_id, v_ptid, v_billtype, v_height, v_room) VALUES (500, 'V500', 500, 2, 170.25, '7B');
-INSERT INTO visitins (vins_vid, vins_pinsurance, vins_prelationship, vins_plname) VALUES ('V500', 1, 2, 'Lee');
+INSERT INTO visitins (vins_vid, vins_pinsurance, vins_prelationship, vins_plname, vins_sinsurance) VALUES ('V500', 1, 2, 'Lee', 3);
 INSERT INTO samples (s_id, s_accno, s_vid, s_status, s_dtordered, s_orderphysician, s_byordered, s_bycollected)
 VALUES (500, 'ACC500', 'V500', 'O', '2026-12-04 07:30', 1, 2, 1);
 INSERT INTO sampledrug (sd_sid, sd_mid, sd_hrs) VALUES (500, 2, 6);
