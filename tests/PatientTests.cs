@@ -48,8 +48,9 @@ namespace Tests
         public async Task CreateForUnknownClientIsRefused()
         {
             var (status, body) = await program.Post("patients/create", new { clientId = "9-NONE", patientId = 1, visitId = 1, sid = 1 });
-            Assert.Equal(HttpStatusCode.BadRequest, status);
-            Assert.Equal("Failed to read master patient object", (string)body["title"]);
+            Assert.Equal(HttpStatusCode.Unauthorized, status);
+            Assert.Equal("Authentication error", (string)body["title"]);
+
         }
 
         [Fact]

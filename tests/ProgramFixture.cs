@@ -31,6 +31,8 @@ namespace Tests
         public string ClientPrefixCn { get; }
         public int SocketPort { get; } = FreePort();
         public HttpClient Http { get; }
+        /// <summary>A token the portal issued for the client, as the program checks it.</summary>
+        public string Token { get; }
 
         public ProgramFixture()
         {
@@ -43,6 +45,7 @@ namespace Tests
             Recreate(XlabCn, "stubs/xLab/xlab.sql", "tests/seed/xlab.sql");
             Recreate(PortalCn, "001_WebPortal/src/sql/portal.sql", "tests/seed/portal.sql");
             Recreate(ClientCn, "001_WebPortal/src/sql/client.sql", "tests/seed/client.sql");
+            Token = Api().GenerateLorvolixAuthToken(Client).GetAwaiter().GetResult();
             int httpPort = FreePort();
             ProgramStartup.Run(new[]
             {
@@ -106,7 +109,7 @@ namespace Tests
         {
             var request = new HttpRequestMessage(HttpMethod.Post, path) { Content = new StringContent(JsonConvert.SerializeObject(body), Encoding.UTF8, "application/json") };
             if (token)
-                request.Headers.Add("X-LORVOLIX-TOKEN", "test");
+                request.Headers.Add("X-LORVOLIX-TOKEN", Token);
             var response = await Http.SendAsync(request);
             string text = await response.Content.ReadAsStringAsync();
             return (response.StatusCode, text.Length == 0 ? null : JToken.Parse(text));

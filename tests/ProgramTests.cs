@@ -30,9 +30,11 @@ namespace Tests
             Assert.Equal("Authentication error", (string)problem["title"]);
             Assert.Equal(401, (int)problem["status"]);
 
-            var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, "tags/7");
-            request.Headers.Add("X-LORVOLIX-TOKEN", "test");
-            var body = JToken.Parse(await (await program.Http.SendAsync(request)).Content.ReadAsStringAsync());
+            var forged = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, "tags/7") { Content = new System.Net.Http.StringContent("{\"clientId\":\"1-CLA\"}", System.Text.Encoding.UTF8, "application/json") };
+            forged.Headers.Add("X-LORVOLIX-TOKEN", "test");
+            Assert.Equal(HttpStatusCode.Unauthorized, (await program.Http.SendAsync(forged)).StatusCode);
+
+            var (_, body) = await program.Post("tags/7", new { clientId = ProgramFixture.Client });
             Assert.Equal("7", (string)body["id"]);
             Assert.Equal("Fast lab results", (string)body["y"]);
             Assert.Equal("Ask about our panels", (string)body["z"]);
