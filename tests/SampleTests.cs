@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -19,7 +20,7 @@ namespace Tests
         {
             var (status, body) = await program.Post("sample/containers/list", new { client_id = ProgramFixture.Client, samples = new[] { "ACC400", "NOPE" } });
             Assert.Equal(HttpStatusCode.OK, status);
-            Assert.Equal(new[] { 400, 401 }, body.Select(c => (int)c["container_id"]));
+            Assert.Equal(new[] { 1, 2 }, body.Select(c => (int)c["container_id"]));
             Assert.All(body, c => Assert.Equal("ACC400", (string)c["sample_rn"]));
             Assert.Equal("CBC", (string)body[0]["tests"].Single()["test_code"]);
             Assert.True((bool)body[0]["tests"][0]["auto_receive"]);
@@ -29,6 +30,9 @@ namespace Tests
             Assert.True((bool)body[1]["site_required"]);
             Assert.Equal(new[] { "2R", "LA" }, body[1]["sites"].Select(s => (string)s["site_code"]));
             Assert.True((bool)body[1]["sites"][1]["comment_required"]);
+
+            var (_, both) = await program.Post("sample/containers/list", new { client_id = ProgramFixture.Client, samples = new[] { "ACC400", "ACC410" } });
+            Assert.Equal("CBC", (string)both.Single(c => (string)c["sample_rn"] == "ACC410" && (int)c["container_id"] == 1)["tests"].Single()["test_code"]);
         }
 
         [Fact]
@@ -38,7 +42,7 @@ namespace Tests
             {
                 client_id = ProgramFixture.Client,
                 sample_rn = "ACC410",
-                containers = new[] { new { container_id = 411, collected = true, cannotcollect = false, dt_collected = "2026-12-03 10:15:00", site_code = "2R", collected_by = "1", comments = "left arm busy" } }
+                containers = new[] { new { container_id = 2, collected = true, cannotcollect = false, dt_collected = "2026-12-03 10:15:00", site_code = "2R", collected_by = "1", comments = "left arm busy" } }
             });
             Assert.Equal(HttpStatusCode.OK, status);
 
@@ -66,7 +70,7 @@ namespace Tests
             {
                 client_id = ProgramFixture.Client,
                 sample_rn = "ACC400",
-                containers = new[] { new { container_id = 400, collected = true, cannotcollect = true, dt_collected = "2026-12-03 10:15:00" } }
+                containers = new[] { new { container_id = 1, collected = true, cannotcollect = true, dt_collected = "2026-12-03 10:15:00" } }
             });
             Assert.Equal(HttpStatusCode.OK, status);
             using var db = program.Xlab();
@@ -85,6 +89,12 @@ namespace Tests
             Assert.Contains("^FDBMP QC^FS", (string)body[1]);
             Assert.Contains("Coll: 12/03/2026 10:15 By: 1^FS", (string)body[1]);
             Assert.All(body, l => Assert.Contains("MRN: MRN400", (string)l));
+
+            // The date is read in the configured format (MM/dd/yyyy), whatever the server's culture.
+            CultureInfo.DefaultThreadCurrentCulture = new CultureInfo("en-GB");
+            try { (status, body) = await program.Post("sample/labels/list", new { sample_rn = "ACC400", client_id = ProgramFixture.Client, default_date = "12/03/2026", default_time = "10:15", default_tech = 1 }); }
+            finally { CultureInfo.DefaultThreadCurrentCulture = null; }
+            Assert.Contains("Coll: 12/03/2026 10:15 By: 1^FS", (string)body[1]);
 
             var (missing, problem) = await program.Post("sample/labels/list", new { sample_rn = "NOPE", client_id = ProgramFixture.Client, default_date = "12/03/2026" });
             Assert.Equal(HttpStatusCode.BadRequest, missing);
@@ -114,7 +124,7 @@ namespace Tests
             Assert.Equal(HttpStatusCode.OK, status);
             Assert.Equal(1, (int)body["value"]);
             using var db = program.Xlab();
-            Assert.NotEmpty(db.ExecuteScalar<byte[]>("SELECT requisition FROM requisition WHERE accno = 'DBG1'"));
+            Assert.StartsWith("%PDF", System.Text.Encoding.ASCII.GetString(db.ExecuteScalar<byte[]>("SELECT requisition FROM requisition WHERE accno = 'DBG1'")));
         }
     }
 }

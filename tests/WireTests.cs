@@ -78,6 +78,10 @@ namespace Tests
             Assert.Equal(400, (int)request.Body["SampleId"]);
             Assert.Equal("%PDF-1.4 report", File.ReadAllText(Path.Combine(xLab.Common.UniformFileNameHash.StablePathFrom(Path.Combine(Lfs, "wppr"), "ACC400"), "ACC400.pdf")));
 
+            var unsaved = program.Send(new xwmWebPortalReport { Sid = 400, Accno = "ACC400", ClientId = ProgramFixture.Client, Url = portal.Url, BinaryBlob = null });
+            Assert.Equal(kvStatusCode.STC_XWM_ERR, unsaved.StatusCode);
+            Assert.Single(portal.Requests);
+
             var nothing = program.Send(new xwmWebPortalReport { Sid = 999, Accno = "ACC999", Url = portal.Url, BinaryBlob = new byte[0] });
             Assert.Equal(kvStatusCode.STC_XWM_ACCPT, nothing.StatusCode);
             Assert.Single(portal.Requests);

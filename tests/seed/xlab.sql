@@ -35,12 +35,13 @@ INSERT INTO results (r_id, r_sid, r_status) VALUES (300, 300, 'V'), (301, 300, '
 INSERT INTO ooutlist (oo_oid) VALUES (300), (301), (302);
 INSERT INTO soutlist (so_sid) VALUES (300), (301);
 
--- MRN400: visit V400 with samples ACC400 and ACC410, each with two containers and three orders,
--- QC (not reported) among them; each sample's second container has a cup, ACC410's with a result.
+-- MRN400: visit V400 with samples ACC400 and ACC410, each with two containers (numbered 1 and 2
+-- within the sample) and three orders, QC (not reported) among them; each sample's second
+-- container has a cup, ACC410's with a result.
 INSERT INTO patient (pt_id, pt_mrn, pt_lname, pt_fname, pt_dob) VALUES (400, 'MRN400', 'Poe', 'Pat', '1990-07-08');
 INSERT INTO visit (v_idx, v_id, v_ptid) VALUES (400, 'V400', 400);
 INSERT INTO samples (s_id, s_accno, s_vid, s_status) VALUES (400, 'ACC400', 'V400', 'O'), (410, 'ACC410', 'V400', 'O');
-INSERT INTO samplecontainer (cont_idx, cont_id, cont_sid, cont_csid) VALUES (400, 400, 400, 1), (401, 401, 400, 2), (410, 410, 410, 1), (411, 411, 410, 2);
+INSERT INTO samplecontainer (cont_idx, cont_id, cont_sid, cont_csid) VALUES (400, 1, 400, 1), (401, 2, 400, 2), (410, 1, 410, 1), (411, 2, 410, 2);
 INSERT INTO tocollect (tc_contidx) VALUES (400), (401), (410), (411);
 INSERT INTO orders (o_id, o_sid, o_testid, o_status, o_containerid) VALUES (400, 400, 1, 'O', 400), (401, 400, 2, 'O', 401),
     (402, 400, 4, 'O', 401), (410, 410, 1, 'O', 410), (411, 410, 2, 'O', 411), (412, 410, 4, 'O', 411);

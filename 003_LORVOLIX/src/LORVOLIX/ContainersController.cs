@@ -72,7 +72,7 @@ namespace LORVOLIX
                         CollectSampleModel container = null;
                         // Several orders can share a container, so an existing entry is reused and
                         // only its test list grows.
-                        container = resp.Find(r => r.container_id == oContainer.cont_id); //find if already in resp
+                        container = resp.Find(r => r.container_id == oContainer.cont_id && r.sample_rn == accno.accno); //find if already in resp
                         bool Exist = false;
                         if (container == null) { //if not in resp yet
                             container = new CollectSampleModel{

@@ -65,8 +65,8 @@ namespace LORVOLIX
 
                 SampleDto sample = patient.Visits[0].Samples[0];
                 var mapping = new Mapping(api);
-                // The date parsed in the steps just below is later overwritten by the TryParse
-                // result.
+                // The date parsed in the steps just below, in the configured format, is the
+                // collection time the labels get.
                 sample.s_dtcollected = DateTime.MinValue;
                 if (!string.IsNullOrWhiteSpace(default_date))
                 {
@@ -85,9 +85,9 @@ namespace LORVOLIX
                 var v = DateTime.TryParse(default_date + " " + default_time, out dt);
                 // Blocks on the async lookup, since this action is synchronous.
                 int? subuserid = mapping.GetxLabUser(portalClient, default_tech).Result;
-                // This value is the one that stays; the format-based parse above only applies if
-                // this line is removed.
-                sample.s_dtcollected = dt;
+                // The format-based parse above is the one that stays, whatever the server's
+                // culture.
+                dt = sample.s_dtcollected.Value;
                 foreach (var container in sample.cuplist)
                 {
                     // Every cup's container gets the same collection time and collector, so the

@@ -210,7 +210,16 @@ namespace LORVOLIX
                     }
                 }
 
-                await mapWp2xlab.CreateOrUpdateXlabPatientFromWp(clientId, oldPatient, wpPatientMaster, visit, sample);
+                if (await mapWp2xlab.CreateOrUpdateXlabPatientFromWp(clientId, oldPatient, wpPatientMaster, visit, sample) == null)
+                {
+                    return new ApiProblemDetails
+                        {
+                            Status = 400,
+                            Title = "Failed to Update Patient",
+                            Detail = "Failed to Update Patient"
+                        }
+                        .ToObjectResult();
+                }
 
                 BusinessRules.ApplyBusinessRules(oldPatient, visit, sample, eOrderSource.ePortalClient);
 

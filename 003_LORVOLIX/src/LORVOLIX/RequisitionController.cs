@@ -98,7 +98,7 @@ namespace LORVOLIX
                 byte[] bytes = new byte[stream.Length];
                 using (MemoryStream ms = new MemoryStream())
                 {
-                    stream.Seek(9, SeekOrigin.Begin );
+                    stream.Seek(0, SeekOrigin.Begin );
                     stream.CopyTo(ms);;
                     bytes=ms.ToArray();
                 }

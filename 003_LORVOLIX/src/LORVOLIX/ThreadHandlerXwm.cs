@@ -204,6 +204,7 @@ namespace LORVOLIX
                     {
                         Console.WriteLine("Exception caught while saving PDF to file: {0}", e.Message);
                         m_log.Error($"Exception caught while saving PDF to file: " + e.Message + $" StackTrace: {e.StackTrace}");
+                        return new ApiResult() { Success = false, Error = e.Message };
                     }
 
              

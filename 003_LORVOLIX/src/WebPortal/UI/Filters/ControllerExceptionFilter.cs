@@ -19,8 +19,8 @@ namespace WebPortal.UI.Filters
         public Task OnExceptionAsync(ExceptionContext context_)
         {
             // The template is matched without a leading slash, so "api/..." matches but "/api/..."
-            // would not.
-            if (context_.ActionDescriptor.AttributeRouteInfo.Template.StartsWith("api/"))
+            // would not. Conventionally routed actions have no attribute route info.
+            if (context_.ActionDescriptor.AttributeRouteInfo?.Template?.StartsWith("api/") == true)
             {
                 var problemDetails = new ApiProblemDetails
                 {
