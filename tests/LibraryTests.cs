@@ -115,6 +115,7 @@ namespace Tests
             Assert.Empty((await api.xLab_UpdatewpPatientFromxLab(RefreshOf500, xPatient, master)).Data.Values);
             Assert.Equal("8085551234", master.Patient.Homephone);
             Assert.Null(master.Patient.Cellphone);
+            Assert.Equal("96720", master.Patient.Zip);
             var visit = master.Patient.Visits[0];
             Assert.Empty((await api.InsertOrUpdateVisit(Client, visit)).Data.Values);
 
@@ -127,7 +128,7 @@ namespace Tests
             Assert.Equal(db.ExecuteScalar<int>("SELECT Idx FROM insurance WHERE CarrierCode = 'HM05'"), (int)insurance.sinsid);
             Assert.Equal("SPOUSE", (string)insurance.prelationship);
             var sample = db.QuerySingle("SELECT * FROM sample WHERE sid = 5");
-            Assert.Equal("DOC9", db.ExecuteScalar<string>("SELECT code FROM physician WHERE id = @Ordering_provider", new { sample.Ordering_provider }));
+            Assert.Equal("QM9", db.ExecuteScalar<string>("SELECT code FROM physician WHERE id = @Ordering_provider", new { sample.Ordering_provider }));
             Assert.Equal("LABU", db.ExecuteScalar<string>("SELECT user_code FROM `user` WHERE user_id = @Orderedby", new { sample.Orderedby }));
             Assert.Equal(1, (int)sample.Collectedby);
             Assert.Equal(1, db.ExecuteScalar<int>("SELECT COUNT(*) FROM `user` WHERE user_code = 'DOC9'"));

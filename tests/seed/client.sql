@@ -1,7 +1,7 @@
 INSERT INTO `user` (user_id, enabled, user_code, user_fname, user_lname, full_name, username, password, action_name, permissions)
 VALUES (1, 1, 'TECH1', 'Tina', 'Tech', 'Tina Tech', 'ttech', 'x', '/portal/inbox', 3),
     (2, 1, 'NURSE1', 'Nate', 'Nurse', 'Nate Nurse', 'nnurse', 'x', '/portal/inbox', 3);
-INSERT INTO physician VALUES (1, 'DOC1', 'U100', 'House', 'Greg', 'M', 1);
+INSERT INTO physician VALUES (1, 'DOC1', 'U100', 'House', 'Greg', 'M', 1), (2, 'QM9', 'U900', 'Quinn', 'Mike', '', 1);
 INSERT INTO race VALUES (1, 'W'), (2, 'B');
 INSERT INTO ethnicgroup VALUES (1, 'H');
 INSERT INTO relationship VALUES (1, 'SELF'), (2, 'SPOUSE');

@@ -341,11 +341,12 @@ WHERE
 
                             foreach (var col in cols)
                             {
-                                sb_.AppendLine(" OR " + col + " " + op + " @" + field);
-                                // The parameter name is "@" plus the field name, so every column
-                                // of a field, and a later search term on the same field, reuses
-                                // one parameter. The last value added is the one bound.
-                                dp_.Add("@" + field, leadingQuote + number.Key.Trim() + trailingQuote);
+                                // The parameter name is "@" plus the field name and the term's
+                                // index, so every column of a field shares one parameter and each
+                                // search term on the same field binds its own.
+                                var name = "@" + field + Array.IndexOf(model_.Search, number);
+                                sb_.AppendLine(" OR " + col + " " + op + " " + name);
+                                dp_.Add(name, leadingQuote + number.Key.Trim() + trailingQuote);
                             }
                         }
                     }

@@ -141,8 +141,8 @@ namespace WebPortal.Services
         private async Task<int?> TryAddPhysician(List<PhysicianViewModel> sysPhysicians, PhysicianDtoType xlabPhy_, PatientDtoType xLabPatient, string clientId)
         {
             int? ret = null;
-            // Code is checked first, then UPIN. A UPIN-only match returns null and adds nothing,
-            // so callers see that case the same as a failure.
+            // Code is checked first, then UPIN. A UPIN-only match returns that physician and
+            // adds nothing.
             var MpPhysician = sysPhysicians.Find(p => p.code == xlabPhy_.doc_code);
             if (MpPhysician == null)
             {
@@ -166,6 +166,10 @@ namespace WebPortal.Services
                     // same import find it without another insert.
                     sysPhysicians.Add(ret2);
                     ret = ret2.id;
+                }
+                else
+                {
+                    ret = tm.id;
                 }
             }
             else
@@ -399,20 +403,25 @@ namespace WebPortal.Services
                             // First() throws when the lab has no row for this physician id.
                             // MapSample uses FirstOrDefault for the same lookup.
                             xLab.Types.PhysicianDtoType xlabPhy = (await xLab_PhysicianAsync((int)xLabPatient.visit.sample.s_orderphysician)).First();
-                            var ret = TryAddPhysician(sysPhysicians, xlabPhy, xLabPatient, clientId);
-                            // Reading Result blocks until TryAddPhysician completes. A null means
-                            // the physician matched only by UPIN, and the order then keeps no
-                            // provider.
-                            orderObj.ordering_provider = ret.Result;
-                            if (ret.Result != null)
+                            var ret = await TryAddPhysician(sysPhysicians, xlabPhy, xLabPatient, clientId);
+                            orderObj.ordering_provider = ret;
+                            if (ret != null)
                             {
                                 // This looks up the sample's doc_code in the list TryAddPhysician
-                                // may just have extended. A miss leaves phyPatient null.
+                                // may just have extended. On a miss (a UPIN-only match) the lab
+                                // doc_code is used, as in MapSample.
                                 var phyPatient = sysPhysicians.Find(p => p.code == xLabPatient.visit.sample.doc_code);
-                                await GetOrAddPhysicianAsUser(sysUsers, phyPatient.code, xLabPatient.visit.sample.s_orderphysician, clientId);
+                                await GetOrAddPhysicianAsUser(sysUsers, phyPatient?.code ?? xlabPhy.doc_code, xLabPatient.visit.sample.s_orderphysician, clientId);
                             }
                         }
                         visit.Samples[0].Orders.Add(orderObj);
+                    }
+
+                    // A user that could not be found or added (-1) rejects the update, as in MapSample.
+                    if (orderObj?.collector_identifier < 1 || orderObj?.requestor_identifier < 1)
+                    {
+                        resp.Values.Add(new SaveUpdateError() { ErrorCode = 6, FieldName = "", ErrorText = "Failed to add user for order " + itm.ts_code });
+                        return new ApiResponse<InsertOrUpdateResp>(resp);
                     }
 
                     /* Now process the ICDs for this test */
@@ -427,12 +436,11 @@ namespace WebPortal.Services
                                 ic = new Icd() {Idx = newIcd.id, Code = newIcd.code, Description = newIcd.description };
                                 sysIcds.Add(ic);
                             }
-                            // An existing OrderIcd is matched on icd_code, but new entries set
-                            // only icd_idx. Entries added in this run therefore don't block
-                            // duplicates within the same run.
+                            // An existing OrderIcd is matched on icd_code, which new entries set
+                            // too, so a code listed twice is added once.
                             if (orderObj.OrderIcds.Find(i => i.icd_code == icd.x_icd) == null)
                             {
-                                orderObj.OrderIcds.Add(new OrderIcd() { icd_idx = ic.Idx });
+                                orderObj.OrderIcds.Add(new OrderIcd() { icd_idx = ic.Idx, icd_code = icd.x_icd });
                             }
                         }
                     }
@@ -480,8 +488,8 @@ namespace WebPortal.Services
                 }
                 catch (Exception ex)
                 {
-                    // -1 is the failure signal. Callers in MapSample reject the update when the
-                    // result is below 1, but MapOrder stores the value as given.
+                    // -1 is the failure signal. MapSample and MapOrder reject the update when the
+                    // result is below 1.
                     return -1;
                 }
             }

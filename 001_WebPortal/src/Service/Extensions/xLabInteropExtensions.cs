@@ -42,7 +42,7 @@ namespace WebPortal.Service.Extensions
                 return null;
             }
 
-            return zip_;
+            return zip;
         }
 
         /// <summary>
@@ -85,7 +85,7 @@ namespace WebPortal.Service.Extensions
             }
             catch (Exception ex)
             {
-                result.Values.Add(new SaveUpdateError {ErrorCode=6, FieldName = "", ErrorText = ex.StackTrace});
+                result.Values.Add(new SaveUpdateError {ErrorCode=6, FieldName = "", ErrorText = ex.Message});
                 return new ApiResponse<InsertOrUpdateResp>(result);
             }
 
@@ -118,7 +118,7 @@ namespace WebPortal.Service.Extensions
             }
             catch (Exception ex)
             {
-                result.Values.Add(new SaveUpdateError {ErrorCode=6, FieldName = "", ErrorText = ex.StackTrace});
+                result.Values.Add(new SaveUpdateError {ErrorCode=6, FieldName = "", ErrorText = ex.Message});
                 return new ApiResponse<InsertOrUpdateResp>(result);
             }
 
@@ -168,7 +168,7 @@ namespace WebPortal.Service.Extensions
             }
             catch (Exception ex)
             {
-                result.Values.Add(new SaveUpdateError {ErrorCode=6, FieldName = "", ErrorText = ex.StackTrace});
+                result.Values.Add(new SaveUpdateError {ErrorCode=6, FieldName = "", ErrorText = ex.Message});
                 return new ApiResponse<InsertOrUpdateResp>(result);
             }
 
@@ -193,7 +193,7 @@ namespace WebPortal.Service.Extensions
             }
             catch (Exception ex)
             {
-                result.Values.Add(new SaveUpdateError {ErrorCode=6, FieldName = "", ErrorText = ex.StackTrace});
+                result.Values.Add(new SaveUpdateError {ErrorCode=6, FieldName = "", ErrorText = ex.Message});
                 return new ApiResponse<InsertOrUpdateResp>(result);
             }
 
