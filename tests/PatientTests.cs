@@ -64,6 +64,13 @@ namespace Tests
             var cancel = db.QuerySingle("SELECT * FROM ordercancel WHERE cancel_orderid = 200");
             Assert.Equal("Canceled by Portal Client", (string)cancel.cancel_reason);
             Assert.Equal(1, db.ExecuteScalar<int>("SELECT COUNT(*) FROM visit WHERE v_ptid = 200"));
+
+            // A portal visit that xLab lacks is added with its own insurance, sample and medications.
+            Assert.Equal(HttpStatusCode.OK, (await program.Post("patients/update", new { clientId = ProgramFixture.Client, patientId = 6, visitId = 7, sid = 7 })).Item1);
+            Assert.Equal("Kahale", db.ExecuteScalar<string>("SELECT vins_plname FROM visitins WHERE vins_vid = 'V601'"));
+            var sample = db.QuerySingle("SELECT * FROM samples WHERE s_accno = 'ACC601'");
+            Assert.Null(sample.s_orderphysician);
+            Assert.Equal(1, db.ExecuteScalar<int>("SELECT sd_mid FROM sampledrug WHERE sd_sid = @s_id AND sd_hrs = 3", new { sample.s_id }));
         }
 
         [Fact]

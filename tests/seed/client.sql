@@ -36,3 +36,10 @@ INSERT INTO visitinsurance (idx, visit, plastname, pinsid) VALUES (5, 5, 'Lee', 
 INSERT INTO sample (sid, Sample_id, Dtordered, Patient_id, Visit_id) VALUES (5, 'ACC500', '2026-12-04 07:30', 5, 5);
 INSERT INTO orders (order_id, sample_sid, test, status) VALUES (5, 5, 2, 'O');
 INSERT INTO param VALUES ('units_weight', 'kg', 'Kilograms'), ('units_weight', 'lb', 'Pounds'), ('units_height', 'cm', 'Centimetres');
+
+-- MRN600: a new visit V601 whose sample ACC601 has no ordering provider.
+INSERT INTO patient (patient_id, Patient_mrn, Patient_dob, Patient_lname, Patient_fname) VALUES (6, 'MRN600', '1992-03-04', 'Kahale', 'Noe');
+INSERT INTO visit (Idx, Visitid, Patientid, Patient_mrn) VALUES (7, 'V601', 6, 'MRN600');
+INSERT INTO visitinsurance (idx, visit, plastname) VALUES (7, 7, 'Kahale');
+INSERT INTO sample (sid, Sample_id, Dtordered, Patient_id, Visit_id) VALUES (7, 'ACC601', '2026-12-05 08:00', 6, 7);
+INSERT INTO sample_meds VALUES (7, 7, 1, 3);

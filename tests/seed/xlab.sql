@@ -61,3 +61,8 @@ VALUES (500, 'ACC500', 'V500', 'O', '2026-12-04 07:30', 1, 2, 1);
 INSERT INTO sampledrug (sd_sid, sd_mid, sd_hrs) VALUES (500, 2, 6);
 INSERT INTO orders (o_id, o_sid, o_testid, o_status) VALUES (500, 500, 1, 'O'), (501, 500, 3, 'O'), (502, 500, 4, 'O');
 INSERT INTO xordtoicd (x_oid, x_icd) VALUES (500, 'E11.9');
+
+-- MRN600: in xLab with visit V600 and sample ACC600; the portal adds visit V601 with sample ACC601.
+INSERT INTO patient (pt_id, pt_mrn, pt_lname, pt_fname, pt_dob) VALUES (600, 'MRN600', 'Kahale', 'Noe', '1992-03-04');
+INSERT INTO visit (v_idx, v_id, v_ptid) VALUES (600, 'V600', 600);
+INSERT INTO samples (s_id, s_accno, s_vid, s_status) VALUES (600, 'ACC600', 'V600', 'O');

@@ -62,7 +62,7 @@ namespace MappingWpXlab
                     // again. The first VALID or NEW visit is taken, not necessarily the one just
                     // mapped.
                     xVisit = xPatient_.Visits.Find(v => v.Status == eStatus.VALID || v.Status == eStatus.NEW);
-                    await MapWpVisitInsurance(m_Client, MpObj, xPatient_);
+                    await MapWpVisitInsurance(m_Client, MpObj, xPatient_, xVisit);
                     // A sample whose order date was never set (DateTime.MinValue) is treated as
                     // absent, so orders and medications are skipped too.
                     if (MpObj.Patient.Visits[0].Samples.Count != 0 && MpObj.Patient.Visits[0].Samples[0].Dtordered != DateTime.MinValue)
@@ -75,7 +75,7 @@ namespace MappingWpXlab
                             if (fProcessOrders)
                                 await MapWpOrders(m_Client, MpObj, xPatient_, xVisit, xSample);
                             // Medications are mapped even when fProcessOrders is false.
-                            await MapWpMedication(m_Client, MpObj, xPatient_);
+                            await MapWpMedication(m_Client, MpObj, xPatient_, xSample);
                         }
                         else
                             return null;
@@ -84,6 +84,7 @@ namespace MappingWpXlab
             }
             catch (Exception ex)
             {
+                QSCommonEnv.ws_log?.Error("Mapping the portal patient failed: " + ex.Message + $" StackTrace: {ex.StackTrace}");
                 return null;
             }
 
@@ -115,6 +116,7 @@ namespace MappingWpXlab
             }
             catch (Exception ex)
             {
+                QSCommonEnv.ws_log?.Error("Saving the mapped patient failed: " + ex.Message + $" StackTrace: {ex.StackTrace}");
                 return null;
             }
 
@@ -144,8 +146,8 @@ namespace MappingWpXlab
         }
 
         /// <summary>
-        /// Whichever branch runs, the last visit in the list is the one filled in. When xVisit
-        /// matched an existing visit that is not last, that visit is not the one updated.
+        /// The visit that xVisit matches is the one filled in; without a match a new visit is
+        /// added and filled in.
         /// </summary>
         public async Task<bool> MapWpVisit(PortalClientDto client_, MasterPatientObject MpObj, PatientDto xLabPatient, VisitDto xVisit)
         {
@@ -164,9 +166,7 @@ namespace MappingWpXlab
                 }
             }
 
-            if (xLabPatient.Visits.Count != 0)
-                visit = xLabPatient.Visits[xLabPatient.Visits.Count - 1];
-            else
+            if (!xLabPatient.Visits.Contains(visit))
                 xLabPatient.Visits.Add(visit);
 
             var wp2Visit = MpObj.Patient.Visits[0];
@@ -183,18 +183,19 @@ namespace MappingWpXlab
         }
 
         /// <summary>
-        /// Always maps onto the first lab visit's insurance, creating it if absent.
+        /// Maps onto the insurance of the lab visit xVisit, the one just mapped, creating it if
+        /// absent.
         /// </summary>
-        public async Task<bool> MapWpVisitInsurance(PortalClientDto client_, MasterPatientObject MpObj, PatientDto xLabPatient)
+        public async Task<bool> MapWpVisitInsurance(PortalClientDto client_, MasterPatientObject MpObj, PatientDto xLabPatient, VisitDto xVisit)
         {
             var visitIns = new VisitInsuranceDto();
-            if (xLabPatient.Visits[0].insurance == null)
+            if (xVisit.insurance == null)
             {
-                xLabPatient.Visits[0].insurance = visitIns;
+                xVisit.insurance = visitIns;
             }
             else
             {
-                visitIns = xLabPatient.Visits[0].insurance;
+                visitIns = xVisit.insurance;
             }
 
             var wp2VisitIns = MpObj.Patient.Visits[0].VisitInsurance;
@@ -237,9 +238,8 @@ namespace MappingWpXlab
             wpSample.ToXLabType(xSample);
             var location = LocationModel.FromCode(client_.ClientId);
             xSample.s_orderlocation = location.loc_id;
-            // Ordering_provider.Value throws when it has no value, and the caller turns that into
-            // a null result.
-            xSample.s_orderphysician = await GetOrAddPhysician(client_, wpSample.Ordering_provider.Value);
+            // A sample with no ordering provider leaves the physician empty.
+            xSample.s_orderphysician = await GetOrAddPhysician(client_, wpSample.Ordering_provider);
             xSample.s_bycollected = await GetOrAddxLabUser(client_, wpSample.Collectedby);
             xSample.s_byordered = await GetOrAddxLabUser(client_, wpSample.Orderedby);
 
@@ -251,15 +251,16 @@ namespace MappingWpXlab
 
         /// <summary>
         /// Adds the test and its ICD codes to the sample, then runs business rules. Returns false
-        /// if the test or any ICD code is unknown, leaving the order and any ICDs already attached
-        /// on the sample.
+        /// if the test or any ICD code is unknown or the test cannot be added, leaving the order
+        /// and any ICDs already attached on the sample.
         /// </summary>
         public async Task<bool> MapWpOrder(Order wOrder, PatientDto xLabPatient, VisitDto xLabVisit, SampleDto xLabSample)
         {
             var test = TestModel.FromTcode(wOrder.TestCode);
             if (test == null)
                 return false;
-            SampleModel.AddOrderToSample(xLabSample, test.ts_id.Value, xLabPatient.pt_facility);
+            if (SampleModel.AddOrderToSample(xLabSample, test.ts_id.Value, xLabPatient.pt_facility) != eAddTestErrors.NONE)
+                return false;
             // The new order is taken to be the last one in SampleOrders after the add.
             var xOrder = xLabSample.SampleOrders[xLabSample.SampleOrders.Count - 1];
             foreach (var icd in wOrder.OrderIcds)
@@ -326,10 +327,10 @@ namespace MappingWpXlab
         }
 
         /// <summary>
-        /// Syncs the first lab sample's medications with the first portal sample's list by name.
+        /// Syncs the mapped lab sample's medications with the first portal sample's list by name.
         /// Lab entries with no portal counterpart are marked DELETED, not removed.
         /// </summary>
-        public async Task<bool> MapWpMedication(PortalClientDto client_, MasterPatientObject MpObj, PatientDto xLabPatient)
+        public async Task<bool> MapWpMedication(PortalClientDto client_, MasterPatientObject MpObj, PatientDto xLabPatient, SampleDto xSample)
         {
             foreach (var med in MpObj.Patient.Visits[0].Samples[0].Medications)
             {
@@ -337,7 +338,7 @@ namespace MappingWpXlab
                 if (oMed != null)
                 {
 
-                    var xmed = xLabPatient.Visits[0].Samples[0].SampleMedications.Find(sm => sm.sd_mid == oMed.pmed_idx);
+                    var xmed = xSample.SampleMedications.Find(sm => sm.sd_mid == oMed.pmed_idx);
                     if (xmed != null)
                     {
                         xmed.sd_hrs = med.hrs;
@@ -348,15 +349,17 @@ namespace MappingWpXlab
                     else
                     {
                         xmed = new SampleMedicationsDto { sd_mid = oMed.pmed_idx, sd_hrs = med.hrs };
-                        xLabPatient.Visits[0].Samples[0].SampleMedications.Add(xmed);
+                        xSample.SampleMedications.Add(xmed);
                     }
                 }
             }
-            foreach (var xmed in xLabPatient.Visits[0].Samples[0].SampleMedications)
+            foreach (var xmed in xSample.SampleMedications)
             {
                 var mMed = MedicationModel.Persistent.Find(m => m.pmed_idx == xmed.sd_mid);
-                // mMed is null when the lab's medication list lacks sd_mid, and dereferencing it
-                // then throws.
+                // mMed is null when the lab's medication list lacks sd_mid; such an entry has no
+                // name to match and is left as it is.
+                if (mMed == null)
+                    continue;
                 var wed = MpObj.Patient.Visits[0].Samples[0].Medications.Find(w => w.name == mMed.pmed_name);
                 if (wed == null)
                 {
@@ -524,9 +527,10 @@ namespace MappingWpXlab
                 var parent = FacilityModel.FromClient(client_.facility);
                 if (parent.Status == eStatus.NEW)
                     return null;
-                // Find returns null when no user belongs to the parent, and the next line then
-                // throws.
+                // Find returns null when no user belongs to the parent, and null is returned.
                 var puser = xUsers.Find(p => p.facility == parent.fid);
+                if (puser == null)
+                    return null;
                 puser.userToFacility.Add(new UserToFacility {facility = client_.facility});
                 return UserModel.InsertOrUpdate(puser);
             }
