@@ -166,9 +166,6 @@ namespace MappingWpXlab
                 }
             }
 
-            if (!xLabPatient.Visits.Contains(visit))
-                xLabPatient.Visits.Add(visit);
-
             var wp2Visit = MpObj.Patient.Visits[0];
             var billingtypes = await api.GetBillingTypes(client_.ClientId);
             // Billing type goes through two lookups: portal idx to portal code, then that code

@@ -79,15 +79,11 @@ namespace LORVOLIX
                         sample.s_dtcollected = default_date.ToDate(QSCommonEnv.DateTimeFormat);
                     }
                 }
-                DateTime dt = DateTime.MinValue;
-                // A failed parse leaves dt at DateTime.MinValue; for example, an empty date and
-                // time parse " ", which fails.
-                var v = DateTime.TryParse(default_date + " " + default_time, out dt);
                 // Blocks on the async lookup, since this action is synchronous.
                 int? subuserid = mapping.GetxLabUser(portalClient, default_tech).Result;
                 // The format-based parse above is the one that stays, whatever the server's
                 // culture.
-                dt = sample.s_dtcollected.Value;
+                DateTime dt = sample.s_dtcollected.Value;
                 foreach (var container in sample.cuplist)
                 {
                     // Every cup's container gets the same collection time and collector, so the
