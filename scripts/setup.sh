@@ -17,7 +17,7 @@ fi
 # Prints: user password xlab_db portal_db client_prefix
 read -r DB_USER DB_PASS XLAB_DB PORTAL_DB CLIENT_PREFIX < <(python3 - <<'PY'
 import json
-db = json.load(open("003_LORVOLIX/src/LORVOLIX/appsettings.json"))["ApiDb"]
+db = json.load(open("src/LORVOLIX/appsettings.json"))["ApiDb"]
 def cn(k): return dict(p.split("=", 1) for p in db[k]["cn"].split(";") if p)
 print(cn("xlab")["User ID"], cn("xlab")["Password"], cn("xlab")["Database"], cn("portal")["Database"], cn("client_prefix")["Database"])
 PY
@@ -31,5 +31,5 @@ create_db() {  # database, schema file
     fi
 }
 create_db "$XLAB_DB" stubs/xLab/xlab.sql
-create_db "$PORTAL_DB" 001_WebPortal/src/sql/portal.sql
-for client in "$@"; do create_db "$CLIENT_PREFIX$client" 001_WebPortal/src/sql/client.sql; done
+create_db "$PORTAL_DB" src/WebPortal/sql/portal.sql
+for client in "$@"; do create_db "$CLIENT_PREFIX$client" src/WebPortal/sql/client.sql; done

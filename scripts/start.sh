@@ -5,7 +5,7 @@
 set -e
 cd "$(dirname "$0")/.."
 bash scripts/setup.sh "$@"
-dotnet build 003_LORVOLIX/src/LORVOLIX/LORVOLIX.csproj -nologo -v q -o build/LORVOLIX
+dotnet build src/LORVOLIX/LORVOLIX.csproj -nologo -v q -o build/LORVOLIX
 export MONO_IOMAP=all
 cd build/LORVOLIX
 exec mono-service --no-daemon -l:lorvolix.lock LORVOLIX.exe

@@ -43,8 +43,8 @@ namespace Tests
             ClientPrefixCn = Cn("lorvolix_test_wp2_");
             ClientCn = ClientPrefixCn + Client;
             Recreate(XlabCn, "stubs/xLab/xlab.sql", "tests/seed/xlab.sql");
-            Recreate(PortalCn, "001_WebPortal/src/sql/portal.sql", "tests/seed/portal.sql");
-            Recreate(ClientCn, "001_WebPortal/src/sql/client.sql", "tests/seed/client.sql");
+            Recreate(PortalCn, "src/WebPortal/sql/portal.sql", "tests/seed/portal.sql");
+            Recreate(ClientCn, "src/WebPortal/sql/client.sql", "tests/seed/client.sql");
             Token = Api().GenerateLorvolixAuthToken(Client).GetAwaiter().GetResult();
             int httpPort = FreePort();
             ProgramStartup.Run(new[]
