@@ -89,12 +89,12 @@ namespace LORVOLIX
                         // A test is auto-received when one of its workstations sits at the calling
                         // client's facility.
                         bool sampleLocationEqualAutoReceive = test.workstationList.Any(ws => ws.w_facility == portalClient.facility);
-                        CollectionTestModel test2 = new CollectionTestModel
+                        CollectionTestModel collectionTest = new CollectionTestModel
                         {
                             test_code = test.ts_code,
                             auto_receive = sampleLocationEqualAutoReceive
                         };
-                        container.tests.Add(test2);
+                        container.tests.Add(collectionTest);
                         //Sites
                         if (!Exist)
                         {

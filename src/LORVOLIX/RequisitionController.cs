@@ -62,7 +62,7 @@ namespace LORVOLIX
                 SamplePdfModel.ToPdf(samplePdfDto);
 
                 samplePdfDto.file = SamplePdfModel.AttachmentFullPath(fn, accno);
-                return Ok(new d<string>(samplePdfDto.file));
+                return Ok(new ValueResponse<string>(samplePdfDto.file));
             }
             catch(Exception ex)
             {
@@ -115,7 +115,7 @@ namespace LORVOLIX
                         .ToObjectResult();
                 }
                 
-                return Ok(new e<int>(retVal));
+                return Ok(new ValueResponse<int>(retVal));
             }
             catch(Exception ex)
             {

@@ -262,10 +262,10 @@ namespace MappingWpXlab
             var xOrder = xLabSample.SampleOrders[xLabSample.SampleOrders.Count - 1];
             foreach (var icd in wOrder.OrderIcds)
             {
-                var xarq1Icd = IcdModel.FromCode(icd.icd_code);
-                if (xarq1Icd == null)
+                var xLabIcd = IcdModel.FromCode(icd.icd_code);
+                if (xLabIcd == null)
                     return false;
-                var xIcd = new OrderIcdDto { x_icd = icd.icd_code, icd = xarq1Icd };
+                var xIcd = new OrderIcdDto { x_icd = icd.icd_code, icd = xLabIcd };
                 xOrder.Icds.Add(xIcd);
             }
 
@@ -357,8 +357,8 @@ namespace MappingWpXlab
                 // name to match and is left as it is.
                 if (mMed == null)
                     continue;
-                var wed = MpObj.Patient.Visits[0].Samples[0].Medications.Find(w => w.name == mMed.pmed_name);
-                if (wed == null)
+                var wpMed = MpObj.Patient.Visits[0].Samples[0].Medications.Find(w => w.name == mMed.pmed_name);
+                if (wpMed == null)
                 {
                     xmed.Status = eStatus.DELETED;
                 }

@@ -299,15 +299,10 @@ namespace xLab.Common
         public int? facility { get; set; }
     }
 
-    public class d<T>
+    /// <summary>A single value answered as the JSON object {"value": ...}.</summary>
+    public class ValueResponse<T>
     {
-        public d(T value) { this.value = value; }
-        public T value { get; }
-    }
-
-    public class e<T>
-    {
-        public e(T value) { this.value = value; }
+        public ValueResponse(T value) { this.value = value; }
         public T value { get; }
     }
 }

@@ -147,8 +147,8 @@ namespace WebPortal.Services
             if (MpPhysician == null)
             {
                 /* Check UPIN */
-                var tm = sysPhysicians.Find(p => p.upin == xlabPhy_.doc_upin);
-                if (tm == null)
+                var upinPhysician = sysPhysicians.Find(p => p.upin == xlabPhy_.doc_upin);
+                if (upinPhysician == null)
                 {
                     /* Add the physician */
                     var np = new PhysicianAddModel()
@@ -161,15 +161,15 @@ namespace WebPortal.Services
                         enabled = true,
                     };
                     
-                    var ret2 = await AddPhysician(clientId, np);
+                    var addedPhysician = await AddPhysician(clientId, np);
                     // The new physician is appended to the cached list, so later lookups in the
                     // same import find it without another insert.
-                    sysPhysicians.Add(ret2);
-                    ret = ret2.id;
+                    sysPhysicians.Add(addedPhysician);
+                    ret = addedPhysician.id;
                 }
                 else
                 {
-                    ret = tm.id;
+                    ret = upinPhysician.id;
                 }
             }
             else
@@ -314,10 +314,10 @@ namespace WebPortal.Services
 
             foreach (var itm in xLabPatient.visit.sample.orders)
             {
-                var xOrders = await xLab_TestAsync((int)itm.o_testid);
+                var xTests = await xLab_TestAsync((int)itm.o_testid);
                 // Report-only tests create no order and no ICDs. The lab test row is assumed to
-                // exist, since xOrders[0] is read unchecked.
-                if (!xOrders[0].ts_noreport)  /* Report only - no order to create */
+                // exist, since xTests[0] is read unchecked.
+                if (!xTests[0].ts_noreport)  /* Report only - no order to create */
                 {
                     var tc = sysTests.Find(t => t.ts_code == itm.ts_code);
                     if (tc == null)
@@ -325,13 +325,13 @@ namespace WebPortal.Services
                         // Test attributes are read from the first row of xLab_XoeAsync(1, code).
                         // The test is inserted before it is added to the cache, so a failed insert
                         // leaves the cache unchanged.
-                        var xXoe = await xLab_XoeAsync(1, xOrders[0].ts_code);
+                        var xXoe = await xLab_XoeAsync(1, xTests[0].ts_code);
                         tc = new SysTest()
                         {
-                            ts_name = xOrders[0].ts_name,
-                            ts_code = xOrders[0].ts_code,
-                            ts_instructions = xOrders[0].ts_note,
-                            ts_container = xOrders[0].ts_container,
+                            ts_name = xTests[0].ts_name,
+                            ts_code = xTests[0].ts_code,
+                            ts_instructions = xTests[0].ts_note,
+                            ts_container = xTests[0].ts_container,
                             ts_supports_priority = xXoe[0].xoe_allowpriority,
                             ts_requires_approval = xXoe[0].xoe_requires_approval,
                             ts_order = xXoe[0].xoe_order,

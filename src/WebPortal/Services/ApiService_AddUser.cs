@@ -194,18 +194,18 @@ WHERE v.idx = @visitPk;
                         // Insurance is saved in its own call after the visit has committed, so an
                         // insurance failure leaves the visit stored while the response still
                         // reports an error.
-                        ApiResponse<InsertOrUpdateResp> sub_resp_80 = await InsertOrUpdateVisitInsurance(clientId_, visit_.VisitInsurance);
-                        if (sub_resp_80.Data.Values.Count > 0) {
-                            resp.Values.AddRange(sub_resp_80.Data.Values);
+                        ApiResponse<InsertOrUpdateResp> insuranceResp = await InsertOrUpdateVisitInsurance(clientId_, visit_.VisitInsurance);
+                        if (insuranceResp.Data.Values.Count > 0) {
+                            resp.Values.AddRange(insuranceResp.Data.Values);
                             return new ApiResponse<InsertOrUpdateResp>(resp);
                         }
                         // Each sample is stamped with the visit's patient, MRN, idx and visit
                         // number before saving; the first failing sample stops the loop, and
                         // samples already saved stay saved because they run outside the visit
                         // transaction.
-                        foreach (var item in visit_.Samples) { item.Patient_id = visit_.Patientid; item.patient_mrn = visit_.Patient_mrn; item.Visit_id = visit_.Idx; item.visit_rn = visit_.Visitid; ApiResponse<InsertOrUpdateResp> sub_resp_81 = await InsertOrUpdateSample(clientId_, item);
-                            if (sub_resp_81.Data.Values.Count > 0) {
-                                resp.Values.AddRange(sub_resp_81.Data.Values);
+                        foreach (var item in visit_.Samples) { item.Patient_id = visit_.Patientid; item.patient_mrn = visit_.Patient_mrn; item.Visit_id = visit_.Idx; item.visit_rn = visit_.Visitid; ApiResponse<InsertOrUpdateResp> sampleResp = await InsertOrUpdateSample(clientId_, item);
+                            if (sampleResp.Data.Values.Count > 0) {
+                                resp.Values.AddRange(sampleResp.Data.Values);
                                 return new ApiResponse<InsertOrUpdateResp>(resp);
                             }
                         }
@@ -220,14 +220,14 @@ WHERE v.idx = @visitPk;
                             // On update the insurance link is reset to the visit's idx, so a
                             // missing or changed insurance visit key is brought back in line.
                             visit_.VisitInsurance.visit = visit_.Idx;
-                            ApiResponse<InsertOrUpdateResp> sub_resp_138 = await InsertOrUpdateVisitInsurance(clientId_, visit_.VisitInsurance);
-                            if (sub_resp_138.Data.Values.Count > 0) {
-                                resp.Values.AddRange(sub_resp_138.Data.Values);
+                            ApiResponse<InsertOrUpdateResp> updatedInsuranceResp = await InsertOrUpdateVisitInsurance(clientId_, visit_.VisitInsurance);
+                            if (updatedInsuranceResp.Data.Values.Count > 0) {
+                                resp.Values.AddRange(updatedInsuranceResp.Data.Values);
                                 return new ApiResponse<InsertOrUpdateResp>(resp);
                             }
-                            foreach (var item in visit_.Samples) { item.Patient_id = visit_.Patientid; item.patient_mrn = visit_.Patient_mrn; item.Visit_id = visit_.Idx; item.visit_rn = visit_.Visitid; ApiResponse<InsertOrUpdateResp> sub_resp_139 = await InsertOrUpdateSample(clientId_, item);
-                                if (sub_resp_139.Data.Values.Count > 0) {
-                                    resp.Values.AddRange(sub_resp_139.Data.Values);
+                            foreach (var item in visit_.Samples) { item.Patient_id = visit_.Patientid; item.patient_mrn = visit_.Patient_mrn; item.Visit_id = visit_.Idx; item.visit_rn = visit_.Visitid; ApiResponse<InsertOrUpdateResp> sampleResp = await InsertOrUpdateSample(clientId_, item);
+                                if (sampleResp.Data.Values.Count > 0) {
+                                    resp.Values.AddRange(sampleResp.Data.Values);
                                     return new ApiResponse<InsertOrUpdateResp>(resp);
                                 }
                             }

@@ -56,12 +56,12 @@ FROM
     users u
 WHERE
     u.uid = @UserID";
-                var test_ = await apidb.xLab.QueryAsync<UserDto>(query_, new { UserID = uid });
-                if (test_ is null)
+                var users_ = await apidb.xLab.QueryAsync<UserDto>(query_, new { UserID = uid });
+                if (users_ is null)
                 {
                     return null;
                 }
-                return test_.FirstOrDefault();
+                return users_.FirstOrDefault();
             }
             catch (Exception)
             {
@@ -80,12 +80,12 @@ FROM
     users u
 WHERE
     u.ucode = @UserCode";
-                var test_ = await apidb.xLab.QueryAsync<UserDto>(query_, new { UserCode = ucode_ });
-                if (test_ is null)
+                var users_ = await apidb.xLab.QueryAsync<UserDto>(query_, new { UserCode = ucode_ });
+                if (users_ is null)
                 {
                     return null;
                 }
-                return test_.FirstOrDefault();
+                return users_.FirstOrDefault();
             }
             catch (Exception)
             {
