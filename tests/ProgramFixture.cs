@@ -55,7 +55,7 @@ namespace Tests
                 "--LORVOLIX:port_number=" + SocketPort,
                 "--Kestrel:EndPoints:Http:Url=http://127.0.0.1:" + httpPort,
             }, isService: true);
-            if (!ProgramStartup.PersistenDataLoaded.WaitOne(TimeSpan.FromMinutes(1)))
+            if (!ProgramStartup.PersistentDataLoaded.WaitOne(TimeSpan.FromMinutes(1)))
                 throw new TimeoutException("The program did not load its persistent data");
             Http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{httpPort}/api/lorvolix/") };
         }

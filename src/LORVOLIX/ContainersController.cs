@@ -42,7 +42,7 @@ namespace LORVOLIX
          * }
          */
         [HttpPost("sample/containers/list")]
-        public async Task<ActionResult> OnRetreiveContainers([FromBody] JToken dto_)
+        public async Task<ActionResult> OnRetrieveContainers([FromBody] JToken dto_)
         {
             // A missing "samples" array leaves samples null, so the log line below would throw.
             var client_id = dto_.Value<string>("client_id");

@@ -168,7 +168,7 @@ namespace LORVOLIX
             m_log.Debug4("Received Wire Message from Client Resource: " + resourceUid_.ToString());
 
             // place into handling queue here.
-            xClientDS.m_wireMsgInQue.Add(new WireMesssageIn(resourceUid_, xwm));
+            xClientDS.m_wireMsgInQue.Add(new WireMessageIn(resourceUid_, xwm));
         }
 
         public void OnPacketSent(Guid resourceUid, Guid packetUid)
@@ -343,7 +343,7 @@ namespace LORVOLIX
 
         static object m_SyncRoot = new object();
         public static ServerSocket m_connector = null;
-        public static SyncList<WireMesssageIn> m_wireMsgInQue = new SyncList<WireMesssageIn>();
+        public static SyncList<WireMessageIn> m_wireMsgInQue = new SyncList<WireMessageIn>();
 
         public static List<xClientInfo> xClientList = new List<xClientInfo>();
 
@@ -364,11 +364,11 @@ namespace LORVOLIX
         public xWireParseState m_ps = new xWireParseState();
     }
 
-    public class WireMesssageIn
+    public class WireMessageIn
     {
         public Guid m_clientGuid = Guid.Empty;
         public xWireMessageBase xwm = null;
-        public WireMesssageIn(Guid client, xWireMessageBase xwm_)
+        public WireMessageIn(Guid client, xWireMessageBase xwm_)
         {
             this.m_clientGuid = client;
             this.xwm = xwm_;

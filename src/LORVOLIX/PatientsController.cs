@@ -206,7 +206,7 @@ namespace LORVOLIX
                             cancel_sid = sid,
                             Status = eStatus.eNew
                         };
-                        OrdereCancelModel.InsertOrUpdate(cancelOrder);
+                        OrderCancelModel.InsertOrUpdate(cancelOrder);
                     }
                 }
 

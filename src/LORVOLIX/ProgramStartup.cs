@@ -54,7 +54,7 @@ namespace LORVOLIX
         /// Set only after all three persistent-data reads finish. If any read throws, it stays
         /// unset, so anything waiting on it keeps waiting.
         /// </summary>
-        public static ManualResetEvent PersistenDataLoaded { get; } = new ManualResetEvent(false);
+        public static ManualResetEvent PersistentDataLoaded { get; } = new ManualResetEvent(false);
         /// <summary>
         /// As a service this starts the host without blocking and returns the instance the host
         /// created, which may still be null at that point. As a console app it blocks until the
@@ -262,7 +262,7 @@ namespace LORVOLIX
                     BuildPersistent.ReadMicroPersistent();
 
                     Log.Information("Configuration complete");
-                    PersistenDataLoaded.Set();
+                    PersistentDataLoaded.Set();
                 }
                 catch (Exception ex)
                 {

@@ -40,7 +40,7 @@ namespace LORVOLIX
                     break;
                 }
 
-                if (!ProgramStartup.PersistenDataLoaded.WaitOne(TimeSpan.FromMinutes(2)))
+                if (!ProgramStartup.PersistentDataLoaded.WaitOne(TimeSpan.FromMinutes(2)))
                 {
                     Log.Error("Failed to load persistent data");
                 }
@@ -51,40 +51,40 @@ namespace LORVOLIX
                     var result = (ApiResult)HandleWireMessage((dynamic)wireMsgIn.xwm, wireMsgIn.m_clientGuid).ConfigureAwait(false).GetAwaiter().GetResult();
                     if (result.Success == true)
                     {
-                        var status2Clinet = new xwmStatusReport();
+                        var status2Client = new xwmStatusReport();
 
-                        status2Clinet.MessageUid = Guid.NewGuid();
-                        status2Clinet.SendingEntityUidType = kvKey.ENT_SERv;
-                        status2Clinet.SendingEntityUid = Guid.NewGuid();
+                        status2Client.MessageUid = Guid.NewGuid();
+                        status2Client.SendingEntityUidType = kvKey.ENT_SERv;
+                        status2Client.SendingEntityUid = Guid.NewGuid();
 
-                        status2Clinet.RecipientEntityUidType = kvKey.ENT_CNCT;
-                        status2Clinet.RecipientEntityUid = wireMsgIn.m_clientGuid;
+                        status2Client.RecipientEntityUidType = kvKey.ENT_CNCT;
+                        status2Client.RecipientEntityUid = wireMsgIn.m_clientGuid;
 
-                        status2Clinet.StatusCode = kvStatusCode.STC_XWM_ACCPT;
-                        status2Clinet.ErrorCode = kvErrorCode.NONE;
-                        status2Clinet.StatusMessage = result.Error;
+                        status2Client.StatusCode = kvStatusCode.STC_XWM_ACCPT;
+                        status2Client.ErrorCode = kvErrorCode.NONE;
+                        status2Client.StatusMessage = result.Error;
 
-                        byte[] arrBuf = status2Clinet.Serialize();
+                        byte[] arrBuf = status2Client.Serialize();
 
                         PacketBuffer buf2Client = new PacketBuffer(arrBuf, arrBuf.Length, false);
                         m_connector.AsyncWrite(wireMsgIn.m_clientGuid, Guid.NewGuid(), buf2Client);
                     }
                     else
                     {
-                        var status2Clinet = new xwmStatusReport();
+                        var status2Client = new xwmStatusReport();
 
-                        status2Clinet.MessageUid = Guid.NewGuid();
-                        status2Clinet.SendingEntityUidType = kvKey.ENT_SERv;
-                        status2Clinet.SendingEntityUid = Guid.NewGuid();
+                        status2Client.MessageUid = Guid.NewGuid();
+                        status2Client.SendingEntityUidType = kvKey.ENT_SERv;
+                        status2Client.SendingEntityUid = Guid.NewGuid();
 
-                        status2Clinet.RecipientEntityUidType = kvKey.ENT_CNCT;
-                        status2Clinet.RecipientEntityUid = wireMsgIn.m_clientGuid;
+                        status2Client.RecipientEntityUidType = kvKey.ENT_CNCT;
+                        status2Client.RecipientEntityUid = wireMsgIn.m_clientGuid;
 
-                        status2Clinet.StatusCode = kvStatusCode.STC_XWM_ERR;
-                        status2Clinet.ErrorCode = kvErrorCode.XWEM_Validity;
-                        status2Clinet.StatusMessage = result.Error;
+                        status2Client.StatusCode = kvStatusCode.STC_XWM_ERR;
+                        status2Client.ErrorCode = kvErrorCode.XWEM_Validity;
+                        status2Client.StatusMessage = result.Error;
 
-                        byte[] arrBuf = status2Clinet.Serialize();
+                        byte[] arrBuf = status2Client.Serialize();
 
                         PacketBuffer buf2Client = new PacketBuffer(arrBuf, arrBuf.Length, false);
                         m_connector.AsyncWrite(wireMsgIn.m_clientGuid, Guid.NewGuid(), buf2Client);

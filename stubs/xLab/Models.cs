@@ -388,7 +388,7 @@ WHERE f.f_id = @facility", new { facility }).FirstOrDefault() ?? new FacilityDto
         }
     }
 
-    public static class OrdereCancelModel
+    public static class OrderCancelModel
     {
         public static void InsertOrUpdate(OrderCancelDto dto)
         {

@@ -27,7 +27,7 @@ namespace WebPortal.Service.Extensions
             return phone;
         }
 
-        public static string SanatizeZip(string zip_)
+        public static string SanitizeZip(string zip_)
         {
             // Null, empty or whitespace-only input maps to null.
             if (string.IsNullOrWhiteSpace(zip_))
@@ -73,7 +73,7 @@ namespace WebPortal.Service.Extensions
                 target_.Addr2 = model_.pt_addr2;
                 target_.City = model_.pt_city;
                 target_.State = model_.pt_state;
-                target_.Zip = SanatizeZip(model_.pt_zip);
+                target_.Zip = SanitizeZip(model_.pt_zip);
                 target_.Country = model_.pt_country;
                 // All three phone numbers go through the same ten-digit rule, so any of them can
                 // end up null independently.
@@ -143,7 +143,7 @@ namespace WebPortal.Service.Extensions
                 target_.gaddr2 = model_.vins_gaddr2;
                 target_.gcity = model_.vins_gcity;
                 target_.gstate = model_.vins_gstate;
-                target_.gzip = SanatizeZip(model_.vins_gzip);
+                target_.gzip = SanitizeZip(model_.vins_gzip);
                 target_.grelationship = relationshipMapper_(model_.vins_grelationship);
 
                 target_.workmanscomp = model_.vins_workmanscomp;
@@ -214,7 +214,7 @@ namespace WebPortal.Service.Extensions
                 Addr2 = model_.ins_addr2,
                 City = model_.ins_city,
                 State = model_.ins_state,
-                Zip = SanatizeZip(model_.ins_zip),
+                Zip = SanitizeZip(model_.ins_zip),
                 Phone = model_.ins_phone,
                 Fax = model_.ins_fax,
                 Contact = model_.ins_contact,
