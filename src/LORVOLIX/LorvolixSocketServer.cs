@@ -218,7 +218,7 @@ namespace LORVOLIX
         public void RunServer()
         {
 
-            m_log = m_log = new Logger(this as IProvideLoggerContext);
+            m_log = new Logger(this);
             // Defaults apply when a setting is missing: port 10020, no connection limit (-1) and
             // TLS on.
             xParamDictionary listenerParams = new xParamDictionary()
@@ -237,7 +237,7 @@ namespace LORVOLIX
             Log.Information($"Starting Server Socket: Listening on Port: {listeningPort}");
             try
             {
-                m_connector = new ServerSocket(this as IServerSocketCallback, m_log);
+                m_connector = new ServerSocket(this, m_log);
 
                 m_connector.BindAndListen(new ServerSocketParams(listenerParams));
             }

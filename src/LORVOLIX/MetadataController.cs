@@ -23,7 +23,6 @@ namespace LORVOLIX
         [ValidateLorvolixToken]
         public async Task<ActionResult> GetTag(string id)
         {
-            var x = id;
             var y = await api.GetTextAsset("tag_lines");
             var z = await api.GetTextAsset("ad_lines");
             // Always replies with the fixed greeting; the id is echoed back with both text assets.

@@ -36,7 +36,7 @@ namespace LORVOLIX
 
         public void OnAuthorization(AuthorizationFilterContext context)
         {
-            var r = context.HttpContext.Request.Headers.TryGetValue("X-LORVOLIX-TOKEN", out var token);
+            context.HttpContext.Request.Headers.TryGetValue("X-LORVOLIX-TOKEN", out var token);
 
             if (token.Count <= 0 || !IsIssuedToken(context.HttpContext.Request, token))
             {

@@ -95,11 +95,11 @@ namespace LORVOLIX
                         .ToObjectResult();
                 }
 
-                byte[] bytes = new byte[stream.Length];
+                byte[] bytes;
                 using (MemoryStream ms = new MemoryStream())
                 {
                     stream.Seek(0, SeekOrigin.Begin );
-                    stream.CopyTo(ms);;
+                    stream.CopyTo(ms);
                     bytes=ms.ToArray();
                 }
 

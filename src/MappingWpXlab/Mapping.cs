@@ -129,7 +129,7 @@ namespace MappingWpXlab
         /// </summary>
         public async Task MapWpPatient(PortalClientDto client_, MasterPatientObject MpObj, PatientDto xLabPatient)
         {
-            var wpRaces = await api.GetRaces(client_.ClientId);
+            await api.GetRaces(client_.ClientId);
             var m_location = LocationModel.FromCode(client_.ClientId);
             MpObj.Patient.ToXLabType(xLabPatient,
                 client_.facility,
@@ -269,7 +269,7 @@ namespace MappingWpXlab
                 xOrder.Icds.Add(xIcd);
             }
 
-            var warnings = BusinessRules.ApplyBusinessRules(xLabPatient, xLabVisit, xLabSample, eOrderSource.WEBPORTAL);
+            BusinessRules.ApplyBusinessRules(xLabPatient, xLabVisit, xLabSample, eOrderSource.WEBPORTAL);
 
             await Task.CompletedTask;
             return true;
@@ -316,7 +316,7 @@ namespace MappingWpXlab
                     }
                     // Business rules run once per portal sample, after all of its orders are
                     // added. Their warnings are not used.
-                    var warnings = BusinessRules.ApplyBusinessRules(xLabPatient, xVisit, xSample, eOrderSource.WEBPORTAL);
+                    BusinessRules.ApplyBusinessRules(xLabPatient, xVisit, xSample, eOrderSource.WEBPORTAL);
                 }
             }
             await Task.CompletedTask;

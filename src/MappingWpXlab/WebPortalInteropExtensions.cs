@@ -44,7 +44,6 @@ namespace MappingWpXlab
             target_.pt_wphone = model_.Workphone;
             target_.pt_cell = model_.Cellphone;
             target_.pt_email = model_.Email;
-            target_.pt_city2 = model_.Island;
             // The facility comes from the caller, not the portal record, and may be null.
             target_.pt_facility = facility_;
         }

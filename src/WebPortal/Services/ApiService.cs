@@ -486,7 +486,7 @@ namespace WebPortal.Services
                     sysUsers.Add(MpUser);
                     return MpUser.id;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     // -1 is the failure signal. MapSample and MapOrder reject the update when the
                     // result is below 1.
@@ -540,7 +540,7 @@ namespace WebPortal.Services
                     sysUsers.Add(MpUser);
                     return MpUser.id;
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     // -1 signals failure, the same as in GetOrAddUser. MapSample ignores this
                     // return value.

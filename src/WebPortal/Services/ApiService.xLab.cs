@@ -136,9 +136,7 @@ FROM
 WHERE
     `o_sid` = @SID";
 
-                var odb = await xlabDb.QueryAsync<xLab.Types.OrderDtoType>(sql, new { SID = sid });
-
-                List<xLab.Types.OrderDtoType> olist = odb.ToList();
+                List<xLab.Types.OrderDtoType> olist = (await xlabDb.QueryAsync<xLab.Types.OrderDtoType>(sql, new { SID = sid })).ToList();
 
                 foreach (var odbitm in olist)
                 {
@@ -234,9 +232,7 @@ WHERE
 
             // Never returns null: a missing accession number gives a new SampleDtoType with
             // default values.
-            var nSample = resp ?? new xLab.Types.SampleDtoType();
-
-            return nSample;
+            return resp ?? new xLab.Types.SampleDtoType();
         }
 
         private static (string, bool) GetParam(string key_, string def_, SyncfusionGridReqModel model_)
@@ -528,9 +524,7 @@ FROM
     ooutlist oo
 WHERE oo_oid = @OID";
 
-                    var tmpOoout = await xlabDb.QueryAsync<xLab.Types.OoutlistTypeDto>(sql2, new { OID = itm.o_id });
-                    var ooutlist = tmpOoout.ToList();
-                    foreach (var oitm in ooutlist)
+                    foreach (var oitm in await xlabDb.QueryAsync<xLab.Types.OoutlistTypeDto>(sql2, new { OID = itm.o_id }))
                     {
                         oitm.Status = xLab.Enums.eStatus.Delete;
                         mPatient.visit.sample.Ooutlist.Add(oitm);

@@ -105,8 +105,7 @@ UPDATE `user` SET
                         break;
                 }
                 return new ApiResponse<InsertOrUpdateResp>(resp);
-            }catch(Exception ex) {
-                var val = ex.Message; 
+            }catch(Exception) {
                 return Api.UnableToFetchData<InsertOrUpdateResp>();
             }
         }
@@ -235,8 +234,7 @@ WHERE v.idx = @visitPk;
                         break;
                 }
                 return new ApiResponse<InsertOrUpdateResp>(resp);
-            }catch(Exception ex) {
-                var val = ex.Message;
+            }catch(Exception) {
                 return Api.UnableToFetchData<InsertOrUpdateResp>();
             }
         }
