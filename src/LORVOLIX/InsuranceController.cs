@@ -1,5 +1,6 @@
 using static MappingWpXlab.WebPortalInteropExtensions;
 using System.Threading.Tasks;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json.Linq;
 using WebPortal.Types;
@@ -37,7 +38,7 @@ namespace LORVOLIX
             {
                 return new ApiProblemDetails
                 {
-                    Status = 400,
+                    Status = StatusCodes.Status400BadRequest,
                     Title = "Failed to read WP2 insurance Company",
                     Detail = $"WP2 insurance Company not found",
                 }.ToObjectResult();
@@ -50,7 +51,7 @@ namespace LORVOLIX
             {
                 return new ApiProblemDetails
                 {
-                    Status = 400,
+                    Status = StatusCodes.Status400BadRequest,
                     Title = $"WP2 insurance Company",
                     Detail = "WP2 insurance Company CarrierCode already exists in xLab",
                 }.ToObjectResult();

@@ -1,5 +1,6 @@
 using static MappingWpXlab.WebPortalInteropExtensions;
 using System;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Newtonsoft.Json.Linq;
 using WebPortal.Types;
@@ -56,7 +57,7 @@ namespace LORVOLIX
                 {
                     return new ApiProblemDetails
                     {
-                        Status = 400,
+                        Status = StatusCodes.Status400BadRequest,
                         Title = "Failed to retrieve labels",
                         Detail = $"Patient Record Not Found",
                     }.ToObjectResult();
@@ -99,7 +100,7 @@ namespace LORVOLIX
                 {
                     return new ApiProblemDetails
                     {
-                        Status = 400,
+                        Status = StatusCodes.Status400BadRequest,
                         Title = "Failed to retrieve labels",
                         Detail = error,
                     }.ToObjectResult();
@@ -109,7 +110,7 @@ namespace LORVOLIX
                 {
                     return new ApiProblemDetails
                     {
-                        Status = 400,
+                        Status = StatusCodes.Status400BadRequest,
                         Title = "Failed to retrieve labels",
                         Detail = $"No labels for this sample",
                     }.ToObjectResult();
@@ -120,7 +121,7 @@ namespace LORVOLIX
             {
                 return new ApiProblemDetails
                 {
-                    Status = 500,
+                    Status = StatusCodes.Status500InternalServerError,
                     Title = "Exception",
                     Detail = ex.Message
                 }.ToObjectResult();

@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using System;
 using System.Linq;
@@ -42,7 +43,7 @@ namespace LORVOLIX
             {
                 return new ApiProblemDetails
                     {
-                        Status = 400,
+                        Status = StatusCodes.Status400BadRequest,
                         Title = "Failed to read master patient object",
                         Detail = wpPatient.Error.Message
                     }
@@ -59,7 +60,7 @@ namespace LORVOLIX
                 {
                     return new ApiProblemDetails
                         {
-                            Status = 400,
+                            Status = StatusCodes.Status400BadRequest,
                             Title = "Failed to Create xLab Patient",
                             Detail = "Failed to insert xLab Patient"
                         }
@@ -71,7 +72,7 @@ namespace LORVOLIX
                 Serilog.Log.Error("Failed to Map xLab from WP2.\nException: " + ex.StackTrace);
                 return new ApiProblemDetails
                     {
-                        Status = 400,
+                        Status = StatusCodes.Status400BadRequest,
                         Title = "Failed to Update Patient",
                         Detail = "Failed to Update Patient"
                     }
@@ -96,7 +97,7 @@ namespace LORVOLIX
             {
                 return new ApiProblemDetails
                     {
-                        Status = 400,
+                        Status = StatusCodes.Status400BadRequest,
                         Title = "Failed to read master patient object",
                         Detail = wpPatient.Error.Message
                     }
@@ -135,7 +136,7 @@ namespace LORVOLIX
                     {
                         return new ApiProblemDetails
                             {
-                                Status = 400,
+                                Status = StatusCodes.Status400BadRequest,
                                 Title = "Failed to Create Patient",
                                 Detail = "Failed to Create Patient"
                             }
@@ -155,7 +156,7 @@ namespace LORVOLIX
                     {
                         return new ApiProblemDetails
                             {
-                                Status = 400,
+                                Status = StatusCodes.Status400BadRequest,
                                 Title = "Failed to Create Patient",
                                 Detail = "Failed to Create Patient"
                             }
@@ -174,7 +175,7 @@ namespace LORVOLIX
                     {
                         return new ApiProblemDetails
                             {
-                                Status = 400,
+                                Status = StatusCodes.Status400BadRequest,
                                 Title = "Failed to Create Patient",
                                 Detail = "Failed to Create Patient"
                             }
@@ -214,7 +215,7 @@ namespace LORVOLIX
                 {
                     return new ApiProblemDetails
                         {
-                            Status = 400,
+                            Status = StatusCodes.Status400BadRequest,
                             Title = "Failed to Update Patient",
                             Detail = "Failed to Update Patient"
                         }
@@ -238,7 +239,7 @@ namespace LORVOLIX
                 Serilog.Log.Error("Failed to delete Sample.");
                 return new ApiProblemDetails
                     {
-                        Status = 400,
+                        Status = StatusCodes.Status400BadRequest,
                         Title = "Failed to delete Sample",
                         Detail = "Failed to delete Sample"
                     }
