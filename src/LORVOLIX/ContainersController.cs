@@ -52,9 +52,9 @@ namespace LORVOLIX
             Log.Debug($"Getting Container info for {samples.Count} samples");
             // Builds one entry per uncollected container, merging every reportable, non-deleted
             // test that uses it.
-            foreach (var accno in SampleModel.LorvoLixContainers4Accessions(samples))
+            foreach (var accession in SampleModel.LorvoLixContainers4Accessions(samples))
             {
-                foreach (var o in accno.orders)
+                foreach (var o in accession.orders)
                 {
                     var test = TestModel.FromTid(o.o_testid);
                     // Tests flagged no-report and orders with status "D" never produce a container
@@ -72,12 +72,12 @@ namespace LORVOLIX
                         CollectSampleModel container = null;
                         // Several orders can share a container, so an existing entry is reused and
                         // only its test list grows.
-                        container = resp.Find(r => r.container_id == oContainer.cont_id && r.sample_rn == accno.accno); //find if already in resp
+                        container = resp.Find(r => r.container_id == oContainer.cont_id && r.sample_rn == accession.accno); //find if already in resp
                         bool Exist = false;
                         if (container == null) { //if not in resp yet
                             container = new CollectSampleModel{
                                 //cont.cont_collected is received from wp order.container
-                                sample_rn = accno.accno,
+                                sample_rn = accession.accno,
                                 container_id = oContainer.cont_id,
                                 container_name = cont.Name,
                                 site_required = cont.Require_Site,

@@ -85,12 +85,12 @@ namespace LORVOLIX
                 // The format-based parse above is the one that stays, whatever the server's
                 // culture.
                 DateTime dt = sample.s_dtcollected.Value;
-                foreach (var container in sample.cuplist)
+                foreach (var cup in sample.cuplist)
                 {
                     // Every cup's container gets the same collection time and collector, so the
                     // printed labels agree.
-                    container.container.cont_dtcollected = dt;
-                    container.container.cont_bycollected = subuserid;
+                    cup.container.cont_dtcollected = dt;
+                    cup.container.cont_bycollected = subuserid;
                 }
                 string error;
                 // Builds ZPL container labels only for ordered tests; a non-empty error message

@@ -48,34 +48,34 @@ namespace MappingWpXlab
                 return null;
             if (xPatient_ == null)
                 xPatient_ = new PatientDto();
-            var m_Client = PortalClientModel.FromID(clientId_);
-            if (m_Client == null)
+            var client = PortalClientModel.FromID(clientId_);
+            if (client == null)
                 return null;
             try
             {
-                await MapWpPatient(m_Client, MpObj, xPatient_);
+                await MapWpPatient(client, MpObj, xPatient_);
                 // With no portal visits, only patient demographics are mapped.
                 if (MpObj.Patient.Visits.Count != 0)
                 {
-                    await MapWpVisit(m_Client, MpObj, xPatient_, xVisit);
+                    await MapWpVisit(client, MpObj, xPatient_, xVisit);
                     // MapWpVisit may have added a new visit, so the working visit is looked up
                     // again. The first VALID or NEW visit is taken, not necessarily the one just
                     // mapped.
                     xVisit = xPatient_.Visits.Find(v => v.Status == eStatus.VALID || v.Status == eStatus.NEW);
-                    await MapWpVisitInsurance(m_Client, MpObj, xPatient_, xVisit);
+                    await MapWpVisitInsurance(client, MpObj, xPatient_, xVisit);
                     // A sample whose order date was never set (DateTime.MinValue) is treated as
                     // absent, so orders and medications are skipped too.
                     if (MpObj.Patient.Visits[0].Samples.Count != 0 && MpObj.Patient.Visits[0].Samples[0].Dtordered != DateTime.MinValue)
                     {
-                        if (await MapWpSample(m_Client, MpObj, xPatient_, xVisit, xSample))
+                        if (await MapWpSample(client, MpObj, xPatient_, xVisit, xSample))
                         {
                             // The same re-lookup as for the visit: MapWpSample may have created
                             // the sample it filled.
                             xSample = xVisit.Samples.Find(s => s.Status == eStatus.VALID || s.Status == eStatus.NEW);
                             if (fProcessOrders)
-                                await MapWpOrders(m_Client, MpObj, xPatient_, xVisit, xSample);
+                                await MapWpOrders(client, MpObj, xPatient_, xVisit, xSample);
                             // Medications are mapped even when fProcessOrders is false.
-                            await MapWpMedication(m_Client, MpObj, xPatient_, xSample);
+                            await MapWpMedication(client, MpObj, xPatient_, xSample);
                         }
                         else
                             return null;
@@ -130,14 +130,14 @@ namespace MappingWpXlab
         public async Task MapWpPatient(PortalClientDto client_, MasterPatientObject MpObj, PatientDto xLabPatient)
         {
             await api.GetRaces(client_.ClientId);
-            var m_location = LocationModel.FromCode(client_.ClientId);
+            var location = LocationModel.FromCode(client_.ClientId);
             MpObj.Patient.ToXLabType(xLabPatient,
                 client_.facility,
                 code => RaceSpeciesModel.Persistent.FirstOrDefault(r => r.sr_code.Equals(code, StringComparison.OrdinalIgnoreCase))?.sr_idx,
                 code => EthnicityModel.Persistent.FirstOrDefault(e => e.e_code.Equals(code, StringComparison.OrdinalIgnoreCase))?.e_idx);
 
             // The primary location is taken from the location whose code equals the client id.
-            xLabPatient.pt_primarylocation = m_location.loc_id;
+            xLabPatient.pt_primarylocation = location.loc_id;
             xLabPatient.pt_primaryphysician = await GetOrAddPhysician(client_, MpObj.Patient.primary_physician);
             // Changed or new records keep their status. Only UNCHANGED is raised to VALID so that
             // the save writes it.

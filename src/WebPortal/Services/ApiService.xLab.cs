@@ -321,9 +321,9 @@ WHERE
                     return false;
 
                 sb_.AppendLine(" AND (FALSE ");
-                foreach (var number in model_.Search)
+                foreach (var term in model_.Search)
                 {
-                    foreach (var field in number.Fields)
+                    foreach (var field in term.Fields)
                     {
                         var cols = applySearch(field);
                         if (cols != null)
@@ -331,18 +331,18 @@ WHERE
                             // The LIKE pattern comes from the flags. For key "ab": StartsWith
                             // gives "ab%", EndsWith gives "%ab", neither gives "%ab%", and isEqual
                             // gives "ab" compared with "=".
-                            var leadingQuote = number.isEqual || number.isStartsWith ? string.Empty : "%";
-                            var trailingQuote = number.isEqual || number.isEndsWith ? string.Empty : "%";
-                            var op = number.isEqual ? "=" : "LIKE";
+                            var leadingQuote = term.isEqual || term.isStartsWith ? string.Empty : "%";
+                            var trailingQuote = term.isEqual || term.isEndsWith ? string.Empty : "%";
+                            var op = term.isEqual ? "=" : "LIKE";
 
                             foreach (var col in cols)
                             {
                                 // The parameter name is "@" plus the field name and the term's
                                 // index, so every column of a field shares one parameter and each
                                 // search term on the same field binds its own.
-                                var name = "@" + field + Array.IndexOf(model_.Search, number);
+                                var name = "@" + field + Array.IndexOf(model_.Search, term);
                                 sb_.AppendLine(" OR " + col + " " + op + " " + name);
-                                dp_.Add(name, leadingQuote + number.Key.Trim() + trailingQuote);
+                                dp_.Add(name, leadingQuote + term.Key.Trim() + trailingQuote);
                             }
                         }
                     }
@@ -497,9 +497,9 @@ WHERE s.s_accno = @Accno;
                 }
                 mPatient.visit.sample.orders = results.Read<xLab.Types.OrderDtoType>().ToList();
 
-                foreach (var orders in mPatient.visit.sample.orders)
+                foreach (var order in mPatient.visit.sample.orders)
                 {
-                    orders.Status = xLab.Enums.eStatus.Delete;
+                    order.Status = xLab.Enums.eStatus.Delete;
                 }
                 // ICD rows come from a LEFT JOIN on the sample, so rows with no matching order are
                 // skipped by the null check.
